@@ -1,0 +1,9 @@
+namespace PME.Contracts.ActionManager
+{
+    /// <summary>
+    /// Holds no data.
+    /// </summary>
+    public class StopAllActionsResult
+    {
+    }
+}

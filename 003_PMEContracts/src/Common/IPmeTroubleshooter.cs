@@ -1,0 +1,10 @@
+namespace PME.Contracts.Common
+{
+    public interface IPmeTroubleshooter
+    {
+        /// <summary>
+        /// Returns the exception describing a connection failure.
+        /// </summary>
+        PmeException GetConnectionException();
+    }
+}

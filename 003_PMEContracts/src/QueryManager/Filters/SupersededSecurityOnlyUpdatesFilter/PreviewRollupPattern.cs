@@ -1,0 +1,9 @@
+namespace PME.Contracts.QueryManager.Filters.SupersededSecurityOnlyUpdatesFilter
+{
+    /// <summary>
+    /// Adds nothing to the base; the distinct type lets configuration give it its own patterns.
+    /// </summary>
+    public class PreviewRollupPattern : TextWithDatePattern
+    {
+    }
+}

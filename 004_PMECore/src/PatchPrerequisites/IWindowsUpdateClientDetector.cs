@@ -1,0 +1,9 @@
+using PME.Core.PatchPrerequisites.Objects;
+
+namespace PME.Core.PatchPrerequisites
+{
+    public interface IWindowsUpdateClientDetector
+    {
+        WUCMetadata GetInstalledWUCVersion();
+    }
+}
