@@ -15,6 +15,14 @@ namespace PME.Contracts.Common
         public abstract string PmeCode { get; }
 
         /// <summary>
+        /// For derived errors that have no inner exception.
+        /// </summary>
+        protected PmeException(string message) : base(message)
+        {
+
+        }
+
+        /// <summary>
         /// Derived errors must always pass a message and an inner exception.
         /// </summary>
         protected PmeException(string message, Exception ex) : base(message, ex)

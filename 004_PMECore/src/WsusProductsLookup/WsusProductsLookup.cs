@@ -197,10 +197,10 @@ namespace PME.Core.WsusProductsLookup
         /// <summary>
         /// Throws FormatException at startup if a row's productId isn't a valid GUID.
         /// </summary>
-        protected static void AddItem(string osVersion, WsusProduct.OSArchitecture architecture, bool isServerVersion, string productId, string description, ProductMetadata parentProductMetadata, WindowsReleaseId releaseId)
+        protected static void AddItem(string osVersion, WsusProduct.OSArchitecture architecture, bool isServerVersion, string productId, string description, ProductMetadata parentProductMetadata, WindowsReleaseId releaseIdLimit)
         {
             var productGuid = Guid.Parse(productId);
-            AddItem(new WsusProduct(new NormalizedVersion(osVersion), architecture, isServerVersion, productGuid, description, parentProductMetadata, releaseId));
+            AddItem(new WsusProduct(new NormalizedVersion(osVersion), architecture, isServerVersion, productGuid, description, parentProductMetadata, releaseIdLimit));
         }
 
         protected static void AddItem(WsusProduct item)

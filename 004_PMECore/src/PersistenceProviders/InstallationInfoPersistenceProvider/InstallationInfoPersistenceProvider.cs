@@ -7,6 +7,8 @@ namespace PME.Core.PersistenceProviders.InstallationInfoPersistenceProvider
 {
 	public class InstallationInfoPersistenceProvider : PersistenceProvider<List<InstallationInfo>>, IInstallationInfoPersistenceProvider
 	{
+		private const string FullClassName = "PME.Core.PersistenceProviders.InstallationInfoPersistenceProvider.InstallationInfoPersistenceProvider";
+
 		public InstallationInfoPersistenceProvider(IMspLog logger) : base(logger) {
 
 		}
