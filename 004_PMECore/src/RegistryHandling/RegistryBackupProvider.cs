@@ -29,9 +29,8 @@ namespace PME.Core.RegistryHandling
             _logger.Debug($"Enter >>> {FullClassName}.BackupRegistry({entries.Count} entries)");
             SaveConfiguration(entries.Select(e => new RegistryBackupEntry
             {
-                Hive = e.Hive,
                 Key = e.Key,
-                Value = e.Value,
+                Value = e.ValueName,
                 DataType = e.DataType,
                 Data = _registryEntryUtils.GetData(e, true)?.ToString()
             }).ToList());
@@ -42,7 +41,9 @@ namespace PME.Core.RegistryHandling
             _logger.Debug($"Enter >>> {FullClassName}.RestoreRegistry()");
             foreach (var backup in ReadConfiguration())
             {
-                var entry = new RegistryEntry(backup.Hive, backup.Key, backup.Value, backup.DataType);
+                var entry = backup.DataType.HasValue
+                    ? new RegistryEntry(RegistryEntryHive.LocalMachine, backup.Key, backup.Value, backup.DataType.Value)
+                    : new RegistryEntry(RegistryEntryHive.LocalMachine, backup.Key, backup.Value);
                 object data = backup.Data;
                 if (backup.Data != null && backup.DataType == RegistryEntryDataType.DWord)
                 {
@@ -56,14 +57,13 @@ namespace PME.Core.RegistryHandling
     }
 
     /// <summary>
-    /// One saved registry value; Data is null when the value did not exist.
+    /// One saved value of HKEY_LOCAL_MACHINE; Data is null when the value did not exist.
     /// </summary>
     public class RegistryBackupEntry
     {
-        public RegistryEntryHive Hive { get; set; }
         public string Key { get; set; }
         public string Value { get; set; }
-        public RegistryEntryDataType DataType { get; set; }
+        public RegistryEntryDataType? DataType { get; set; }
         public string Data { get; set; }
     }
 }

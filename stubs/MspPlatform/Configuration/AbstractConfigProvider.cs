@@ -44,11 +44,6 @@ namespace MspPlatform.Common.Configuration
         protected virtual string XmlRootName => typeof(T).Name;
 
         /// <summary>
-        /// The name of the provider's class, for log lines.
-        /// </summary>
-        protected string FullClassName => GetType().Namespace + "." + GetType().Name;
-
-        /// <summary>
         /// The name of T plus ".xml" (PmeConfig gives "PmeConfig.xml"), or with an identifier the
         /// name of T, "_", the identifier and ".xml".
         /// </summary>
@@ -65,7 +60,7 @@ namespace MspPlatform.Common.Configuration
             {
                 if (!File.Exists(file))
                 {
-                    _logger.Debug($"{FullClassName}.ReadConfiguration => no file {file}, using defaults");
+                    _logger.Debug($"{GetType().FullName}.ReadConfiguration => no file {file}, using defaults");
                     return (T)Activator.CreateInstance(typeof(T));
                 }
                 using (var stream = File.OpenRead(file))

@@ -85,7 +85,7 @@ namespace MspPlatform.Contracts.Common.RegistryTools
         object GetData(RegistryEntry entry, bool use64BitView);
 
         /// <summary>
-        /// Writes the value, creating the key when needed.
+        /// Writes the value, creating the key when needed; null data removes the value.
         /// </summary>
         void SetData(RegistryEntry entry, object data);
 

@@ -36,7 +36,11 @@ namespace MspPlatform.Common.RegistryTools
             using (var baseKey = OpenBaseKey(use64BitView))
             using (var key = baseKey.CreateSubKey(entry.Key))
             {
-                if (entry.DataType == RegistryEntryDataType.DWord)
+                if (data == null)
+                {
+                    key.DeleteValue(entry.ValueName, false);
+                }
+                else if (entry.DataType == RegistryEntryDataType.DWord)
                 {
                     key.SetValue(entry.ValueName, data, RegistryValueKind.DWord);
                 }
