@@ -5,7 +5,7 @@ using System.Linq;
 using MspPlatform.Contracts.Logging;
 using PME.Contracts.QueryManager;
 using PME.Core.WsusProductsLookup;
-using static PME.QueryManager.DataProviders.SecurityOnlyUpdatesProvider;
+using PME.QueryManager.DataProviders.SecurityOnlyUpdatesProvider;
 
 namespace PME.QueryManager.DataProviders
 {

@@ -11,6 +11,7 @@ using PME.Contracts.QueryManager.WorkflowConfiguration;
 using PME.Core.Configuration;
 using PME.Core.Logging;
 using PME.Core.PmeGlobalConfiguration;
+using PME.QueryManager.Utilities;
 
 namespace PME.QueryManager.DataProviders
 {

@@ -9,7 +9,7 @@ namespace PME.QueryManager.Utilities
         /// Prefers the KB number, then Guid, then Title. Non-string or empty values are passed
         /// over, and an empty string is returned if none is found.
         /// </summary>
-        public static string ResolveMetadataRowIdentifier(MetadataRow row)
+        public static string ResolveMetadataRowIdentifier(this MetadataRow row)
         {
             if (row.Fields.ContainsKey(MetadataRowFieldName.Kb) && !string.IsNullOrEmpty(row.Fields[MetadataRowFieldName.Kb] as string))
             {
@@ -30,7 +30,7 @@ namespace PME.QueryManager.Utilities
         /// <summary>
         /// Same fallback chain as ResolveMetadataRowIdentifier, but Guid is tried before KB.
         /// </summary>
-        public static string ResolveMetadataRowIdentifierPreferGuid(MetadataRow row)
+        public static string ResolveMetadataRowIdentifierPreferGuid(this MetadataRow row)
         {
             if (row.Fields.ContainsKey(MetadataRowFieldName.Guid) && !string.IsNullOrEmpty(row.Fields[MetadataRowFieldName.Guid] as string))
             {
@@ -47,7 +47,7 @@ namespace PME.QueryManager.Utilities
             return string.Empty;
         }
 
-        public static string GetStringFieldValue(MetadataRow row, string fieldName, bool throwExceptionIfMissing = true)
+        public static string GetStringFieldValue(this MetadataRow row, string fieldName, bool throwExceptionIfMissing = true)
         {
             return GetFieldValue<string>(row, fieldName, throwExceptionIfMissing);
         }
@@ -57,7 +57,7 @@ namespace PME.QueryManager.Utilities
         /// field throws unless throwExceptionIfMissing is false, in which case default(T) is
         /// returned.
         /// </summary>
-        public static T GetFieldValue<T>(MetadataRow row, string fieldName, bool throwExceptionIfMissing = true)
+        public static T GetFieldValue<T>(this MetadataRow row, string fieldName, bool throwExceptionIfMissing = true)
         {
             if (row.Fields.ContainsKey(fieldName))
             {

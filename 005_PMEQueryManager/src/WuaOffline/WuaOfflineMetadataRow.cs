@@ -90,7 +90,7 @@ namespace PME.QueryManager.WuaOffline
         /// IndexedFileInfo, ProductGuid or SupersedingUpdates is null, since each is read without a
         /// check.
         /// </summary>
-        public WuaOfflineMetadataRow(SecurityOnlyUpdatesProvider.PatchMetadata patchMetadata)
+        public WuaOfflineMetadataRow(DataProviders.SecurityOnlyUpdatesProvider.PatchMetadata patchMetadata)
         {
 
             Guid = patchMetadata.Guid;

@@ -1051,7 +1051,7 @@ namespace PME.ActionManager.ActionHandlers.WuaInstallerActionHandler
         /// </summary>
         private ActionWithMetadata FindFeatureUpdate(IEnumerable<ActionWithMetadata> actionsWithMetadata)
         {
-            var classification = WindowsUpdateCategory.GetByCode(WindowsUpdateCategoryCode.Upgrades);
+            var classification = WindowsUpdateCategory.GetByCode(WindowsUpdateCategoryCode.FeatureUpdates);
             var upgradeGuid = classification.Guid.ToString();
             // A match requires an exact string comparison with the Upgrades classification Guid,
             // in its default ToString form.

@@ -78,9 +78,9 @@ namespace PME.QueryManager.DataProviders.CumulativeUpdatesDataProvider
 
                 var data = _wuaOfflineEngine.GetData(context.CancellationToken, cuMetadataForDevice, culture, whereClause, includePotentiallySuperseded);
 
-                // Only one row is kept in LatestOnly mode; with one row or none there is nothing
+                // Only one row is kept in Offline mode; with one row or none there is nothing
                 // to choose, so the list is left as is.
-                if (context.DetectionMode == DetectionMode.LatestOnly && data != null && data.Count > 1)
+                if (context.DetectionMode == DetectionMode.Offline && data != null && data.Count > 1)
                 {
                     // select just one latest update,
                     // in case of Scan+Install modes all metadata will be used because of manual approvals
@@ -90,7 +90,7 @@ namespace PME.QueryManager.DataProviders.CumulativeUpdatesDataProvider
                     data = new List<WuaMetadataRow> { data.OrderByDescending(p => p.Title).FirstOrDefault() };
                 }
 
-                // Runs after the LatestOnly cut, so in that mode it usually has nothing to remove.
+                // Runs after the Offline-mode cut, so in that mode it usually has nothing to remove.
                 // It would throw on a null list from the engine, and the catch below then turns
                 // that into an empty result.
                 RemoveDuplicatedCUs(data);

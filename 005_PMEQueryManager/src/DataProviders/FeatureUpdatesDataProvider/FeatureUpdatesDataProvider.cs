@@ -155,7 +155,7 @@ namespace PME.QueryManager.DataProviders.FeatureUpdatesDataProvider
             }
             pm.Severity = "Unspecified";
 
-            var classification = WindowsUpdateCategory.GetByCode(WindowsUpdateCategoryCode.Upgrades);
+            var classification = WindowsUpdateCategory.GetByCode(WindowsUpdateCategoryCode.FeatureUpdates);
             pm.ClassificationGuid = classification.Guid.ToString();
             pm.Classification = classification.DisplayName;
 

@@ -79,8 +79,8 @@ namespace PME.QueryManager.DataProviders.SecurityOnlyUpdatesProvider
         /// </summary>
         public DataProviderResult GetResult(DataProviderContext context)
         {
-            // DownloadOnly mode skips detection entirely and returns an empty result.
-            if (context.DetectionMode == DetectionMode.DownloadOnly)
+            // WuaOnly mode skips detection entirely and returns an empty result.
+            if (context.DetectionMode == DetectionMode.WuaOnly)
             {
                 _logger.Info($"{FullClassName}.GetResult => {Name} is not executed in {context.DetectionMode} detection mode");
                 return new DataProviderResult();

@@ -330,7 +330,7 @@ namespace PME.QueryManager.DataProviders.WuaDataProvider
                 // Uses the same store name as GetData, so this finds what an interrupted GetData
                 // left behind.
                 var registryBackupProvider = new RegistryBackupProvider(_logger, @"FeatureUpdatesExtendedScan", _registryUtility);
-                if (!registryBackupProvider.StoreExists())
+                if (registryBackupProvider.StoreExists())
                 {
                     registryBackupProvider.RestoreRegistry();
                 }

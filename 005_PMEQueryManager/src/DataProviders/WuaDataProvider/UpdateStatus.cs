@@ -6,6 +6,10 @@ namespace PME.QueryManager.DataProviders.WuaDataProvider
    public enum UpdateStatus
    {
       NotInstalled    = 0,
+      /// <summary>
+      /// No status was read: the same value as NotInstalled, which a row without a status is.
+      /// </summary>
+      NotSet          = NotInstalled,
       Installed       = 1,
       InstalledWithError = 2,
       Uninstalled     = 3,
@@ -15,6 +19,10 @@ namespace PME.QueryManager.DataProviders.WuaDataProvider
       NotStarted      = 7,
       InProgress      = 8,
       Declined        = 9,
-      Unknown         = 10
+      Unknown         = 10,
+      /// <summary>
+      /// An installed update's status in the history that an adapter reports.
+      /// </summary>
+      Succeeded       = 11
    }
 }

@@ -203,11 +203,11 @@ namespace PME.QueryManager.DataProviders.WuaDataProvider
         /// <exception cref="System.OutOfMemoryException">WUA can throw this exception time to time. It should be handled on the Manager side.</exception>
         public DataProviderResult GetResult(DataProviderContext context)
         {
-            // Modes other than Local, Remote and DualScan return an empty result without touching
+            // Modes other than WuaOnly, Online and Hybrid return an empty result without touching
             // the registry or the update service.
-            if (context.DetectionMode != DetectionMode.Local && 
-                context.DetectionMode != DetectionMode.Remote && 
-                context.DetectionMode != DetectionMode.DualScan)
+            if (context.DetectionMode != DetectionMode.WuaOnly && 
+                context.DetectionMode != DetectionMode.Online && 
+                context.DetectionMode != DetectionMode.Hybrid)
             {
                 _logger.Info($"{FullClassName}.GetResult => {Name} is not executed in {context.DetectionMode} detection mode");
                 return new DataProviderResult();
@@ -232,9 +232,9 @@ namespace PME.QueryManager.DataProviders.WuaDataProvider
                 // results are still returned and audited.
                 try
                 {
-                    // The extended scan never runs in DualScan mode, even when the feature is
+                    // The extended scan never runs in Hybrid mode, even when the feature is
                     // enabled.
-                    if (FeatureUpdatesExtendedScanFeatureEnabled && context.DetectionMode != DetectionMode.DualScan)
+                    if (FeatureUpdatesExtendedScanFeatureEnabled && context.DetectionMode != DetectionMode.Hybrid)
                     {
                         _logger.Debug($"{FullClassName}.GetResult => Feature Updates Extended Scan is enabled");
                         var featureRecord = GetData_FeatureUpdateExtendedScan(context, rows);

@@ -61,7 +61,7 @@ namespace PME.QueryManager.Filters.FuMetadataNotPublishedFilter
 
             try
             {
-                var fuCategory = WindowsUpdateCategory.GetByCode(WindowsUpdateCategoryCode.FeatureUpdate);
+                var fuCategory = WindowsUpdateCategory.GetByCode(WindowsUpdateCategoryCode.FeatureUpdates);
                 // The query is materialised with ToList before the loop, because removing rows
                 // from the list while enumerating it lazily would throw.
                 foreach (var featureUpdate in metadata.Where(m =>
