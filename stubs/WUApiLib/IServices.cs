@@ -1,0 +1,34 @@
+// Stand-in for Windows' Update Agent API (WUApiLib): the update service interfaces, as plain
+// managed interfaces with the members the callers use.
+namespace WUApiLib
+{
+    /// <summary>
+    /// Lists the update services the agent knows.
+    /// </summary>
+    public interface IUpdateServiceManager2
+    {
+        IUpdateServiceCollection Services { get; }
+    }
+
+    /// <summary>
+    /// The update services the agent knows.
+    /// </summary>
+    public interface IUpdateServiceCollection
+    {
+        IUpdateService this[int index] { get; }
+        int Count { get; }
+    }
+
+    /// <summary>
+    /// One update service (Windows Update, Microsoft Update, WSUS...).
+    /// </summary>
+    public interface IUpdateService
+    {
+        string ServiceID { get; }
+
+        /// <summary>
+        /// Null when the service has no URL of its own.
+        /// </summary>
+        string ServiceUrl { get; }
+    }
+}
