@@ -8,6 +8,11 @@ namespace WUApiLib
     public interface IUpdateServiceManager2
     {
         IUpdateServiceCollection Services { get; }
+
+        /// <summary>
+        /// Registers the service with the agent; a known service stays as it is.
+        /// </summary>
+        void AddService2(string serviceID, int flags, string authorizationCabPath);
     }
 
     /// <summary>
