@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Xml.Serialization;
 using PME.Adapter.Model.NCentral.StartScan;
-using QueryManager = PME.Contracts.QueryManager;
 
 namespace PME.Adapter
 {
@@ -17,6 +16,6 @@ namespace PME.Adapter
 
         [XmlArray("CveList")]
         [XmlArrayItem("Cve")]
-        public List<QueryManager.Cve.Cve> CveList { get; set; }
+        public List<Contracts.QueryManager.Cve.Cve> CveList { get; set; }
     }
 }

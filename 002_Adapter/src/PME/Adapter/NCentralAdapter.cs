@@ -14,6 +14,7 @@ using System.Globalization;
 using PME.Contracts.ActionManager;
 using PME.Contracts.Common;
 using PME.QueryManager.DataProviders;
+using WuaDataProvider = PME.QueryManager.DataProviders.WuaDataProvider;
 
 namespace PME.Adapter
 {

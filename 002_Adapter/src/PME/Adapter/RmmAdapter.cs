@@ -488,7 +488,7 @@ namespace PME.Adapter
                 try
                 {
                     var action =
-                        _actionPersistanceProvider.LoadAction(hotfix.FileDigest, ActionType.Install);
+                        _actionPersistanceProvider.LoadAction(hotfix.FileDigest, ActionType.Installation);
                     if (action != null)
                     {
                         hotfix.LastInstallationAttempt = new LastInstallationAttempt()
@@ -501,7 +501,7 @@ namespace PME.Adapter
                 }
                 catch (Exception e)
                 {
-                    _logger.Error($"{FullClassName}.GetProducts => Error when evaluating last installation attempt for [{hotfix.FileDigest}-{ActionType.Install}]: {e.Message}", e);
+                    _logger.Error($"{FullClassName}.GetProducts => Error when evaluating last installation attempt for [{hotfix.FileDigest}-{ActionType.Installation}]: {e.Message}", e);
                 }
 
                 products[productName].Hotfixes.Add(hotfix);

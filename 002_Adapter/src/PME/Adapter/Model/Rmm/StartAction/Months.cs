@@ -14,7 +14,11 @@ namespace PME.Adapter.Model.Rmm.StartAction
         ExecutionFailed,
         SuccessRebootRequired,
         Success,
-        Unknown
+        Unknown,
+        DependenciesMissing,
+        AlreadyInstalled,
+        Duplicated,
+        NotFound
     }
 
     public class Patch
