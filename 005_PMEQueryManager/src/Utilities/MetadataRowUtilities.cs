@@ -70,5 +70,14 @@ namespace PME.QueryManager.Utilities
             }
             return default(T);
         }
+
+        /// <summary>
+        /// The field's value, or defaultValue when the row has no such field. The direct cast
+        /// throws InvalidCastException if the stored type differs from T.
+        /// </summary>
+        public static T GetFieldValue<T>(this MetadataRow row, string fieldName, T defaultValue)
+        {
+            return row.Fields.ContainsKey(fieldName) ? (T)row.Fields[fieldName] : defaultValue;
+        }
     }
 }

@@ -110,7 +110,7 @@ namespace PME.QueryManager.Filters.SupersededSecurityOnlyUpdatesFilter
             foreach (var metadataRow in metadata)
             {
                 var guid = metadataRow.GetStringFieldValue("Guid");
-                if (guid != null && metadataRow.GetFieldValue<bool>("IsInstalled", true))
+                if (guid != null && metadataRow.GetFieldValue("IsInstalled", true))
                 {
                     if (updateTree.ContainsKey(guid))
                     {
@@ -211,7 +211,7 @@ namespace PME.QueryManager.Filters.SupersededSecurityOnlyUpdatesFilter
             foreach (PreviewRollupPattern pattern in patterns)
             {
                 var updatesDates = pattern.DetectDatesInCollection(
-                    metadata.Where(row => row.GetFieldValue<bool>("IsInstalled", false)),
+                    metadata.Where(row => row.GetFieldValue("IsInstalled", false)),
                     (row) => row.GetStringFieldValue("Title") ?? string.Empty,
                     this._logger
                     );
@@ -239,7 +239,7 @@ namespace PME.QueryManager.Filters.SupersededSecurityOnlyUpdatesFilter
             foreach (PreviewRollupForDotNetPattern pattern in patterns)
             {
                 var updatesDates = pattern.DetectDatesInCollection(
-                    metadata.Where(row => row.GetFieldValue<bool>("IsInstalled", true)),
+                    metadata.Where(row => row.GetFieldValue("IsInstalled", true)),
                     (row) => row.GetStringFieldValue("Title") ?? string.Empty,
                     this._logger
                     );

@@ -32,7 +32,7 @@ namespace PME.RpcServerApiWrapper
     /// configuration components, and always returns a response rather than letting an exception
     /// escape to the caller.
     /// </summary>
-    internal class PmeRpcServerApi
+    internal class PmeRpcServerApi : IRpcServerApi
     {
         private readonly IMspLog _logger;
         private readonly PME.Contracts.QueryManager.IProgram _queryManager;
@@ -86,7 +86,7 @@ namespace PME.RpcServerApiWrapper
         /// log on each call, so each request in the log can be matched to the binaries that served
         /// it.
         /// </summary>
-        internal JsonRpc20Response Execute(JsonRpc20Request request)
+        public JsonRpc20Response Execute(JsonRpc20Request request)
         {
             _logger.Debug($"Enter >>> {GetType().FullName}.Execute(\"{request.Id}\", \"{request.Method}\")");
             LogComponentVersions();
@@ -322,7 +322,7 @@ namespace PME.RpcServerApiWrapper
                     // A fresh PmeConfigProvider reads the configuration here instead of the
                     // injected _pmeConfigProvider.
                     var pmeConfig = (new PmeConfigProvider(_logger)).ReadConfiguration();
-                    if (pmeConfig.Perun == PerunMode.Enabled)
+                    if (pmeConfig.Perun == PerunMode.On)
                     {
                         if (_pmeGlobalConfigurationRepositoryProvider.GetData().IsFeatureEnabled(PmeGlobalConfiguration.SendPatchMetadatToPerunFeature, pmeConfig))
                         {

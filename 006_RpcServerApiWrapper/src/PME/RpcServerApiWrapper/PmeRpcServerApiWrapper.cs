@@ -64,18 +64,16 @@ using MspPlatform.Logging;
 using MspPlatform.Perun.PerunClient;
 using MspPlatform.Perun.PerunClient.Model;
 using Newtonsoft.Json;
+using Constants = PME.Core.Constants;
 using PME.Contracts.QueryManager;
 using PME.Contracts.QueryManager.Aggregators;
 using PME.Contracts.QueryManager.DataProviders;
 using PME.Contracts.QueryManager.DataProviders.ThirdPartyDataProvider;
 using PME.Contracts.QueryManager.Filters;
-using PME.Contracts.QueryManager.Filters.PatchDirectivesFilter;
 using PME.Contracts.QueryManager.Filters.SupersededSecurityOnlyUpdatesFilter;
 using PME.Contracts.QueryManager.WorkflowConfiguration;
-using PME.Contracts.Troubleshooting;
 using PME.Core;
 using PME.Core.PatchPrerequisites.Objects;
-using PME.Core.PmeGlobalConfiguration.Objects;
 namespace PME.RpcServerApiWrapper
 {
 /// <summary>
