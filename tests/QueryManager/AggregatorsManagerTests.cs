@@ -1,0 +1,65 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using MspPlatform.Contracts.Logging;
+using PME.Contracts.QueryManager;
+using PME.Core.Logging;
+using PME.QueryManager.Aggregators;
+using Xunit;
+using static PME.Tests.QueryManager.Rows;
+
+namespace PME.Tests.QueryManager
+{
+    public class AggregatorsManagerTests
+    {
+        private static void Aggregate(string aggregators, IList<MetadataRow> rows)
+        {
+            using (var container = PmeContainer.Create())
+            {
+                var provider = new XmlWorkflowConfigurationProvider(container, $"<QueryManager><Aggregators>{aggregators}</Aggregators></QueryManager>");
+                new AggregatorsManager(container.Resolve<IMspLogT<MspLogTypePmeQueryManager>>(), provider)
+                    .Aggregate(CancellationToken.None, rows, new Dictionary<string, object>());
+            }
+        }
+
+        [Fact]
+        public void Aggregate_RunsByPriority_MergeCopiesFieldsOntoMatchingPrimaries_RemoveDropsSecondaryDuplicates()
+        {
+            var a1 = Row("Wua", "Guid", "g1", "Kb", "100");
+            var a2 = Row("Wua", "Guid", "g2", "Kb", "200", "Severity", "Low");
+            var a3 = Row("Wua", "Guid", "g3", "Kb", "100");
+            var s1 = Row("Security", "Guid", "g1", "Kb", "100", "MsrcSeverity", "Critical");
+            var s2 = Row("Security", "Guid", "g2", "Kb", "201", "MsrcSeverity", "Important");
+            var s3 = Row("Security", "Guid", "g9", "Kb", "900", "MsrcSeverity", "Low");
+            var s4 = Row("Security", "Guid", "g4", "Kb", null, "MsrcSeverity", "Low");
+            var w1 = Row("Wmi", "Guid", "g1", "Kb", "100");
+            var rows = new List<MetadataRow> { a1, a2, a3, s1, s2, s3, s4, w1 };
+
+            // Remove is listed first but Merge has the lower priority, so s1 is merged before
+            // Remove could drop it as the duplicate of a1.
+            Aggregate(
+                "<RemoveAggregator name='Remove' primary='Wua' secondary='Security' priority='20'><Mapping>Guid</Mapping></RemoveAggregator>" +
+                "<MergeAggregator name='Merge' primary='Wua' secondary='Security' priority='10'><Mapping>Kb</Mapping>" +
+                "<Fields><Field name='Severity' source='MsrcSeverity' /></Fields></MergeAggregator>",
+                rows);
+
+            Assert.Equal(new[] { a1, a2, a3, s3, s4, w1 }, rows);
+            Assert.Equal("Critical", a1.Fields["Severity"]);
+            Assert.Equal("Critical", a3.Fields["Severity"]);
+            Assert.Equal("Low", a2.Fields["Severity"]);
+            Assert.False(w1.Fields.ContainsKey("Severity"));
+        }
+
+        [Fact]
+        public void Aggregate_FailsOnConfigurationErrors()
+        {
+            List<MetadataRow> Rows() => new List<MetadataRow> { Row("Wua", "Kb", "100"), Row("Security", "Kb", "100") };
+
+            Assert.Throws<ArgumentException>(() => Aggregate("<RemoveAggregator name='Any' primary='*' secondary='*' />", Rows()));
+            Assert.Throws<ArgumentNullException>(() => Aggregate("<RemoveAggregator name='NoPrimary' secondary='Security' />", Rows()));
+            Assert.Throws<KeyNotFoundException>(() => Aggregate(
+                "<MergeAggregator name='Merge' primary='Wua' secondary='Security'><Mapping>Kb</Mapping>" +
+                "<Fields><Field name='Severity' source='MsrcSeverity' /></Fields></MergeAggregator>", Rows()));
+        }
+    }
+}
