@@ -193,12 +193,12 @@ namespace PME.ActionManager.ActionDelegator
             foreach (ActionWithMetadata actionWithMetadata in 
                 actionsWithMetadata.Where(a => 
                     !string.IsNullOrEmpty(a.Action.Error)
-                    && (a.Action.ActionType == ActionType.Install || a.Action.ActionType == ActionType.InstallAndUninstall)))
+                    && (a.Action.ActionType == ActionType.Installation || a.Action.ActionType == ActionType.InstallAndUninstall)))
             {
                 actionsWithMetadata
                     .Where(a => actionWithMetadata.CachedMetadata.SupersededUpdateIDs.Contains(a.Action.Guid)
                                 && string.IsNullOrEmpty(a.Action.Error)
-                                && (a.Action.ActionType == ActionType.Install || a.Action.ActionType == ActionType.InstallAndUninstall))
+                                && (a.Action.ActionType == ActionType.Installation || a.Action.ActionType == ActionType.InstallAndUninstall))
                     .ToList()
                     .ForEach(a => a.Action.Error = "Action for superseding patch finished with error: " + actionWithMetadata.Action.Error);
             }
@@ -347,14 +347,14 @@ namespace PME.ActionManager.ActionDelegator
         {
             // Uninstalls are never treated as superseded. Only an Install or InstallAndUninstall
             // action elsewhere in the batch can supersede a patch.
-            if (actionWithMetadata.Action.ActionType == ActionType.Uninstall)
+            if (actionWithMetadata.Action.ActionType == ActionType.Uninstallation)
             {
                 return null;
             }
 
             return actionsWithMetadata.FirstOrDefault(a =>
                 a.CachedMetadata.SupersededUpdateIDs.Contains(actionWithMetadata.Action.Guid) &&
-                (a.Action.ActionType == ActionType.Install || a.Action.ActionType == ActionType.InstallAndUninstall)).Action?.Guid;
+                (a.Action.ActionType == ActionType.Installation || a.Action.ActionType == ActionType.InstallAndUninstall)).Action?.Guid;
         }
 
         #endregion
@@ -366,8 +366,8 @@ namespace PME.ActionManager.ActionDelegator
         private bool PatchIsAlreadyInDesiredState(ActionWithMetadata actionWithMetadata)
         {
             bool result = 
-                ((actionWithMetadata.Action.ActionType == ActionType.Install || actionWithMetadata.Action.ActionType == ActionType.InstallAndUninstall) && actionWithMetadata.CachedMetadata.IsInstalled)
-                || ((actionWithMetadata.Action.ActionType == ActionType.Uninstall) && !actionWithMetadata.CachedMetadata.IsInstalled);
+                ((actionWithMetadata.Action.ActionType == ActionType.Installation || actionWithMetadata.Action.ActionType == ActionType.InstallAndUninstall) && actionWithMetadata.CachedMetadata.IsInstalled)
+                || ((actionWithMetadata.Action.ActionType == ActionType.Uninstallation) && !actionWithMetadata.CachedMetadata.IsInstalled);
 
             return result;
         }
@@ -400,7 +400,7 @@ namespace PME.ActionManager.ActionDelegator
                     // Only when every queued action is InstallAndUninstall is the prerequisite
                     // just downloaded, through the pre-download handler. Otherwise it is installed
                     // right away.
-                    ActionType actionType = parameters.Actions.Any(a => a.ActionType != ActionType.InstallAndUninstall) ? ActionType.Install : ActionType.InstallAndUninstall;
+                    ActionType actionType = parameters.Actions.Any(a => a.ActionType != ActionType.InstallAndUninstall) ? ActionType.Installation : ActionType.InstallAndUninstall;
 
                     Action ppAction = new Action
                     {

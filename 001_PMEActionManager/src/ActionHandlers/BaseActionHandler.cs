@@ -167,7 +167,7 @@ namespace PME.ActionManager.ActionHandlers
                     return true;
                 }
             }
-            downloadedActionWithMetadata = null;
+            downloadedActionWithMetadata = default(ActionWithMetadata);
             return false;
         }
 

@@ -29,7 +29,9 @@ namespace PME.Contracts.ActionManager
         NotSet = 0,
         Installation = 1,
         Uninstallation = 2,
-        PreDownload = 3
+        PreDownload = 3,
+        InstallAndUninstall = 4,
+        FILE = 5
     }
 
     /// <summary>

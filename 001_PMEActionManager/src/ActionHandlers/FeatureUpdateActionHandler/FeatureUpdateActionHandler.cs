@@ -6,7 +6,6 @@ using System.Threading;
 using Castle.Windsor;
 using MspPlatform.Contracts.Common;
 using MspPlatform.Contracts.Common.Utility;
-using PME.ActionManager.ActionHandlers.Base;
 using PME.ActionManager.ActionHandlers.FeatureUpdateActionHandler.Steps;
 using PME.ActionManager.ActionHandlers.FeatureUpdateActionHandler.Util;
 using PME.Contracts.ActionManager;

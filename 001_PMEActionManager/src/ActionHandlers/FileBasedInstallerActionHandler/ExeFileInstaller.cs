@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using MspPlatform.Contracts.Logging;
-using PME.ActionManager.ActionHandlers.Base;
 
 namespace PME.ActionManager.ActionHandlers.FileBasedInstallerActionHandler
 {

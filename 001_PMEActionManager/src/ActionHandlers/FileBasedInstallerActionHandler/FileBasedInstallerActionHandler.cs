@@ -5,7 +5,6 @@ using System.Threading;
 using Castle.Windsor;
 using MspPlatform.Contracts.Common.Utility;
 using MspPlatform.Contracts.Logging;
-using PME.ActionManager.ActionHandlers.Base;
 using PME.Contracts.ActionManager;
 
 namespace PME.ActionManager.ActionHandlers.FileBasedInstallerActionHandler

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using MspPlatform.Contracts.Common.Utility;
 using MspPlatform.Contracts.Logging;
-using PME.ActionManager.ActionHandlers.Base;
 
 namespace PME.ActionManager.ActionHandlers.FileBasedInstallerActionHandler
 {

@@ -11,7 +11,6 @@ using Castle.Windsor;
 using PME.Core.Logging;
 using System.IO.Abstractions;
 using System.Text.RegularExpressions;
-using PME.ActionManager.ActionHandlers.Base;
 
 namespace PME.ActionManager.ActionHandlers.LanguagePackUninstallHandler
 {

@@ -22,18 +22,17 @@ namespace PME.ActionManager.ActionHandlers.MseDefinitionUpdateActionHandler
         {
             foreach (var actionWithMetadata in actionsWithMetadata)
             {
-                if (actionWithMetadata.Action.ActionType == ActionType.Install)
+                if (actionWithMetadata.Action.ActionType == ActionType.Installation)
                 {
                     _logger.Debug($"{ClassName}.ExecuteImpl => Installing MS Essentials Definition Updates...");
                     // A single Install action runs the updater for every action in the batch, and
-                    // another Install action repeats the whole run. Update actions are accepted
-                    // without doing anything.
+                    // another Install action repeats the whole run.
                     foreach (var installActionWithMetadata in actionsWithMetadata)
                     {
                         _definitionUpdateInstaller.Run(installActionWithMetadata.Action, killTime);
                     }
                 }
-                else if(actionWithMetadata.Action.ActionType != ActionType.Update)
+                else
                 {
                     actionWithMetadata.Action.Error = $"Action {actionWithMetadata.Action.ActionType} for MS Essentials Definition Updates is not supported";
                 }

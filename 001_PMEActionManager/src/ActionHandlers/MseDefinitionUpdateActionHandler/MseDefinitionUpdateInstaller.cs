@@ -4,6 +4,7 @@ using System.IO;
 using MspPlatform.Contracts.Logging;
 using PME.Contracts.ActionManager;
 using PME.Core.Logging;
+using Action = PME.Contracts.ActionManager.Action;
 
 namespace PME.ActionManager.ActionHandlers.MseDefinitionUpdateActionHandler
 {

@@ -4,6 +4,7 @@ using PME.Contracts.ActionManager;
 using PME.Contracts.CachedMetadataProvider;
 using PME.Core.PatchPrerequisites;
 using PME.Core.PatchPrerequisites.Objects;
+using Action = PME.Contracts.ActionManager.Action;
 
 namespace PME.ActionManager.ActionHandlers.PatchPrerequisiteInstallerActionHandler
 {
@@ -30,7 +31,7 @@ namespace PME.ActionManager.ActionHandlers.PatchPrerequisiteInstallerActionHandl
             CachedMetadata = actionWithMetadata.CachedMetadata;
 
             _logger.Debug($"{this.ClassName}.ExecuteImpl => handling actionType: '{Action.ActionType}', GUID: '{CachedMetadata.Guid}'");
-            if (Action.ActionType != ActionType.Install)
+            if (Action.ActionType != ActionType.Installation)
             {
                 throw new NotSupportedException($"{this.ClassName}.ExecuteImpl => actionType: '{Action.ActionType}' is not supported");
             }

@@ -7,6 +7,7 @@ using Castle.Windsor;
 using PME.Contracts.ActionManager;
 using PME.Contracts.QueryManager.DataProviders.ThirdPartyDataProvider;
 using PME.Core;
+using Action = PME.Contracts.ActionManager.Action;
 
 namespace PME.ActionManager.ActionHandlers.ThirdPartyInstallerActionHandler
 {
@@ -63,12 +64,12 @@ namespace PME.ActionManager.ActionHandlers.ThirdPartyInstallerActionHandler
         }
 
         /// <summary>
-        /// Installs and updates for a GUID that is already installed are skipped and marked
+        /// Installs for a GUID that is already installed are skipped and marked
         /// IsSkippedInstallation. Other action types use the base check.
         /// </summary>
         protected override bool ActionPreCheck(ActionWithMetadata actionWithMetadata)
         {
-            if (actionWithMetadata.Action.ActionType == ActionType.Install || actionWithMetadata.Action.ActionType == ActionType.Update)
+            if (actionWithMetadata.Action.ActionType == ActionType.Installation)
             {
                 bool patchAlreadyInstalled = _thirdPartyPatchWrapper.ReadInstalledUpdates()
                     .ToList()
@@ -91,7 +92,7 @@ namespace PME.ActionManager.ActionHandlers.ThirdPartyInstallerActionHandler
             CachedMetadata = actionWithMetadata.CachedMetadata;
 
             _logger.Debug($"{this.ClassName}.ExecuteImpl => handling actionType: '{Action.ActionType}', GUID: '{CachedMetadata.Guid}'");
-            if (Action.ActionType != ActionType.Install)
+            if (Action.ActionType != ActionType.Installation)
             {
                 _logger.Warn($"{this.ClassName}.ExecuteImpl => actionType: '{Action.ActionType}' is not supported. " + "Guid: " + actionWithMetadata.Action.Guid);
                 throw new NotSupportedException($"Action type '{Action.ActionType}' is not supported");

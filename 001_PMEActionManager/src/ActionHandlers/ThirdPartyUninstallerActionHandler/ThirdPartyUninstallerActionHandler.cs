@@ -8,6 +8,7 @@ using PME.Contracts.ActionManager;
 using PME.Contracts.ActionManager.ActionHandlers;
 using PME.Contracts.QueryManager.DataProviders.ThirdPartyDataProvider;
 using PME.Core.Logging;
+using Action = PME.Contracts.ActionManager.Action;
 
 namespace PME.ActionManager.ActionHandlers.ThirdPartyUninstallerActionHandler
 {
@@ -40,7 +41,7 @@ namespace PME.ActionManager.ActionHandlers.ThirdPartyUninstallerActionHandler
 
                 _logger.Debug($"{this._className}.ExecuteImpl => handling actionType: '{Action.ActionType}', GUID: '{CachedMetadata.Guid}'");
                 // An unsupported action type throws and stops the remaining items in the batch.
-                if (Action.ActionType != ActionType.Uninstall)
+                if (Action.ActionType != ActionType.Uninstallation)
                 {
                     throw new NotSupportedException($"{_className}.ExecuteImpl => actionType: '{Action.ActionType}' is not supported");
                 }

@@ -38,7 +38,7 @@ namespace PME.ActionManager.ActionHandlers.UninstallHandler
             {
                 _logger.Debug($"{this._className}.ExecuteImpl => handling actionType: {actionWithMetadata.Action.ActionType}");
                 // Any non-uninstall action aborts the whole batch by throwing, not just this item.
-                if (actionWithMetadata.Action.ActionType != ActionType.Uninstall)
+                if (actionWithMetadata.Action.ActionType != ActionType.Uninstallation)
                 {
                     throw new NotSupportedException($"{_className}.ExecuteImpl => actionType: '{actionWithMetadata.Action.ActionType}' is not supported");
                 }

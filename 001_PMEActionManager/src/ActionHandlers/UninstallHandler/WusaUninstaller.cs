@@ -6,6 +6,7 @@ using MspPlatform.Contracts.Common.Utility;
 using MspPlatform.Contracts.Logging;
 using PME.Contracts.ActionManager;
 using PME.Contracts.CachedMetadataProvider;
+using Action = PME.Contracts.ActionManager.Action;
 
 namespace PME.ActionManager.ActionHandlers.UninstallHandler
 {

@@ -15,6 +15,7 @@ using PME.Contracts.ActionManager;
 using PME.Contracts.ErrorHandler;
 using PME.Contracts.Wmi;
 using PME.Core;
+using PME.Core.Common;
 using PME.Core.Configuration;
 using PME.Core.ErrorHandler;
 using PME.Core.Logging;

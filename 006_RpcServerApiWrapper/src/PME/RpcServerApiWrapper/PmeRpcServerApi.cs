@@ -164,17 +164,17 @@ namespace PME.RpcServerApiWrapper
 
                     case "Pme.PreDownload":
                         _wuaServiceWrapper.EnableMicrosoftUpdateService();
-                        response = StartActions(ActionType.Download, request, response);
+                        response = StartActions(ActionType.PreDownload, request, response);
                         break;
 
                     case "Pme.Install":
                         _wuaServiceWrapper.EnableMicrosoftUpdateService();
-                        response = StartActions(ActionType.Install, request, response);
+                        response = StartActions(ActionType.Installation, request, response);
                         break;
 
                     case "Pme.Uninstall":
                         _wuaServiceWrapper.EnableMicrosoftUpdateService();
-                        response = StartActions(ActionType.Uninstall, request, response);
+                        response = StartActions(ActionType.Uninstallation, request, response);
                         break;
 
                     case "Pme.StopAllRemediationActions":
