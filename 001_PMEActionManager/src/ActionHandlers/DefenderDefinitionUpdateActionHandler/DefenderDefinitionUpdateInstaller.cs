@@ -1,41 +1,17 @@
-using System;
-using System.Diagnostics;
-using System.IO;
 using MspPlatform.Contracts.Logging;
-using PME.Contracts.ActionManager;
+using PME.ActionManager.ActionHandlers.MseDefinitionUpdateActionHandler;
 using PME.Core.Logging;
-using Action = PME.Contracts.ActionManager.Action;
 
 namespace PME.ActionManager.ActionHandlers.DefenderDefinitionUpdateActionHandler
 {
     /// <summary>
-    /// Refreshes Windows Defender definitions by running its MpCmdRun twice: it first removes
-    /// dynamic signatures, then updates signatures.
+    /// Refreshes Windows Defender definitions as the Microsoft security client's are refreshed,
+    /// with the MpCmdRun of Windows Defender's folder.
     /// </summary>
-    public class DefenderDefinitionUpdateInstaller : ExternalProcessAction, IDefenderDefinitionUpdateInstaller
+    public class DefenderDefinitionUpdateInstaller : MseDefinitionUpdateInstaller, IDefenderDefinitionUpdateInstaller
     {
-        private ProcessStartInfo _processStartInfo;
-
         public DefenderDefinitionUpdateInstaller(IMspLogT<MspLogTypePmeActionManager> logger) : base(logger) { }
 
-        public void Run(Action action, DateTime? killTime)
-        {
-            string folderName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Windows Defender");
-            // The " (x86)" folder name is removed so a 32-bit process still targets the 64-bit
-            // install folder.
-            folderName = folderName.Replace(" (x86)\\", "\\");
-
-            string exeFile = Path.Combine(folderName, "MpCmdRun.exe");
-            _processStartInfo = new ProcessStartInfo(exeFile, "-RemoveDefinitions -DynamicSignatures") { WorkingDirectory = folderName };
-            RunExternalProcess(action, killTime, true);
-
-            _processStartInfo = new ProcessStartInfo(exeFile, "-SignatureUpdate") { WorkingDirectory = folderName };
-            RunExternalProcess(action, killTime, true);
-        }
-
-        protected override ProcessStartInfo GetProcessStartInfo(Action action)
-        {
-            return _processStartInfo;
-        }
+        protected override string ClientFolderName => "Windows Defender";
     }
 }

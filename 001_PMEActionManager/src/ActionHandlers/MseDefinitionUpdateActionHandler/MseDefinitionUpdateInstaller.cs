@@ -20,7 +20,7 @@ namespace PME.ActionManager.ActionHandlers.MseDefinitionUpdateActionHandler
 
         public void Run(Action action, DateTime? killTime)
         {            
-            string folderName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Microsoft Security Client");
+            string folderName = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), ClientFolderName);
             // The " (x86)" folder name is removed so a 32-bit process still targets the 64-bit
             // install folder.
             folderName = folderName.Replace(" (x86)\\", "\\");
@@ -34,6 +34,11 @@ namespace PME.ActionManager.ActionHandlers.MseDefinitionUpdateActionHandler
             _processStartInfo = new ProcessStartInfo(exeFile, "-SignatureUpdate") { WorkingDirectory = folderName };
             RunExternalProcess(action, killTime, true);
         }
+
+        /// <summary>
+        /// The folder of the antivirus client under Program Files, where its MpCmdRun.exe is.
+        /// </summary>
+        protected virtual string ClientFolderName => "Microsoft Security Client";
 
         protected override ProcessStartInfo GetProcessStartInfo(Action action)
         {            
