@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO.Abstractions;
 using System.Linq;
 using MspPlatform.Contracts.Common.Utility;
@@ -11,33 +10,29 @@ namespace PME.ActionManager.ActionHandlers.FeatureUpdateActionHandler.Steps
     /// <summary>
     /// Mounts the exported WIM file read-only with DISM.
     /// </summary>
-    public class MountImage : ExternalProcessAction, IFeatureUpdateStep
+    public class MountImage : DismStep
     {
-        private readonly IOsUtility _osUtility;
         private readonly IFileSystem _fileSystem;
-        private readonly string _dismExecutable = "dism.exe";
 
-        public Action Action { get; set; }
-
-        public FeatureUpdateWorkflowContext Context { get; set; }
-
-        public MountImage(IMspLog logger, IOsUtility osUtility, IFileSystem fileSystem) : base(logger)
+        public MountImage(IMspLog logger, IOsUtility osUtility, IFileSystem fileSystem) : base(logger, osUtility)
         {
-            _osUtility = osUtility;
             _fileSystem = fileSystem;
         }
 
-        public void Execute(DateTime? killTime)
+        protected override string DismArguments =>
+            $"/Mount-Wim /WimFile:\"{Context.WimFile}\" /Index:1 /MountDir:\"{Context.MountDir}\" /ReadOnly";
+
+        public override void Execute(DateTime? killTime)
         {
             _fileSystem.Directory.CreateDirectory(Context.MountDir);
-            RunExternalProcess(Action, killTime, true);
+            base.Execute(killTime);
         }
 
         /// <summary>
         /// Unmounts the image if the mount folder still has content, then removes the empty mount
         /// folder.
         /// </summary>
-        public void CleanUp()
+        public override void CleanUp()
         {
             if (!_fileSystem.Directory.Exists(Context.MountDir))
             {
@@ -58,15 +53,6 @@ namespace PME.ActionManager.ActionHandlers.FeatureUpdateActionHandler.Steps
             }
 
             _fileSystem.Directory.Delete(Context.MountDir);
-        }
-
-        protected override ProcessStartInfo GetProcessStartInfo(Action action)
-        {
-            return new ProcessStartInfo
-            {
-                FileName = System.IO.Path.Combine(_osUtility.GetSystemToolsDirectory(), _dismExecutable),
-                Arguments = $"/Mount-Wim /WimFile:\"{Context.WimFile}\" /Index:1 /MountDir:\"{Context.MountDir}\" /ReadOnly"
-            };
         }
     }
 }
