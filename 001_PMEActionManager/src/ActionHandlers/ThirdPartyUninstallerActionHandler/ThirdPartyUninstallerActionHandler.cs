@@ -34,6 +34,10 @@ namespace PME.ActionManager.ActionHandlers.ThirdPartyUninstallerActionHandler
 
         public void Execute(CancellationToken token, DateTime? killTime, IEnumerable<ActionWithMetadata> actionsWithMetadata)
         {
+            // The installed list is read from this wrapper's own query, as the installer handler
+            // does, and its report files are removed after the batch.
+            _thirdPartyPatchWrapper.EnsureExeExists();
+            _thirdPartyPatchWrapper.RunQueryInstalledUpdates();
             foreach (var actionWithMetadata in actionsWithMetadata)
             {
                 Action = actionWithMetadata.Action;
@@ -48,6 +52,7 @@ namespace PME.ActionManager.ActionHandlers.ThirdPartyUninstallerActionHandler
 
                 Uninstall(token);
             }
+            _thirdPartyPatchWrapper.CleanResultFiles();
         }
 
         private void Uninstall(CancellationToken token)
