@@ -75,10 +75,23 @@ namespace PME.Tests
         /// </summary>
         public void AddRepository(string id, string innerFileName, string content)
         {
+            AddRepository(id, new Dictionary<string, string> { [innerFileName] = content });
+        }
+
+        /// <summary>
+        /// Serves a repository zip holding the files (name and content), under its id.
+        /// </summary>
+        public void AddRepository(string id, Dictionary<string, string> files)
+        {
             using (var zip = new ZipArchive(File.Create(Path.Combine(RepositoryFolder, id)), ZipArchiveMode.Create))
-            using (var writer = new StreamWriter(zip.CreateEntry(innerFileName).Open()))
             {
-                writer.Write(content);
+                foreach (var file in files)
+                {
+                    using (var writer = new StreamWriter(zip.CreateEntry(file.Key).Open()))
+                    {
+                        writer.Write(file.Value);
+                    }
+                }
             }
             // The providers copy the repository to the PME temp folder.
             KeepFile(Path.Combine(Constants.TempFullPath, id + ".zip"));
