@@ -21,14 +21,14 @@ namespace PME.Tests.RpcServerApiWrapper
     [Collection("ProcessState")]
     public class ScanJobsTests
     {
-        private const string Missing1 = "11111111-1111-1111-1111-111111111111";
-        private const string Missing2 = "22222222-2222-2222-2222-222222222222";
-        private const string Installed = "33333333-3333-3333-3333-333333333333";
+        internal const string Missing1 = "11111111-1111-1111-1111-111111111111";
+        internal const string Missing2 = "22222222-2222-2222-2222-222222222222";
+        internal const string Installed = "33333333-3333-3333-3333-333333333333";
 
-        private static readonly string StubsFolder = Path.GetFullPath(Path.Combine(
+        internal static readonly string StubsFolder = Path.GetFullPath(Path.Combine(
             AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs"));
 
-        private static ProcessStateScope NewMachine()
+        internal static ProcessStateScope NewMachine()
         {
             var scope = new ProcessStateScope();
             foreach (var file in new[] { "Maintenance.xml", "PmeConfig.xml" }.Select(name => Path.Combine(Constants.PmeDataLocation, Constants.ConfigDir, name)))
@@ -79,7 +79,7 @@ namespace PME.Tests.RpcServerApiWrapper
             return scope;
         }
 
-        private static string Update(string id, string kb, bool installed) =>
+        internal static string Update(string id, string kb, bool installed) =>
             $"<Update UpdateID='{id}' Title='Update for Windows 10 (KB{kb})' IsInstalled='{installed}' LastDeploymentChangeTime='2024-01-09'>" +
             $"<KBArticleID>{kb}</KBArticleID><CategoryID>a3c2375d-0c8a-42f9-bce0-28333e198407</CategoryID><CategoryID>0fa1201d-4330-4fa8-8ae9-b877473b6441</CategoryID>" +
             $"<BundledUpdate UpdateID='{id}-1'><DownloadUrl>http://download.windowsupdate.com/kb{kb}.msu</DownloadUrl></BundledUpdate></Update>";
