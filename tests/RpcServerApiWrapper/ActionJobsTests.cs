@@ -7,9 +7,11 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using Microsoft.Win32;
+using MspPlatform.Common.Utility;
 using MspPlatform.Contracts.Logging;
 using MspPlatform.Logging;
 using Newtonsoft.Json.Linq;
+using PME.ActionManager.ActionHandlers.FileBasedInstallerActionHandler;
 using PME.Contracts.ActionManager;
 using PME.Core;
 using PME.Core.ActionPersistanceProvider;
@@ -492,6 +494,32 @@ namespace PME.Tests.RpcServerApiWrapper
                 Assert.Equal(-32602, (int)noGuids["error"]["code"]);
                 Assert.Contains("ErrorMessage=\"Internal error: patch id [99999999-9999-9999-9999-999999999999] is not located in metadata. Please re-run the patch scan.\"", unknown);
                 Assert.Contains("<GeneralStatus Code=\"4\">", unknown);
+            }
+        }
+
+        /// <summary>
+        /// The installers of the file-based handler (FILE actions, which no request starts): a cab
+        /// through dism.exe, an msu through wusa.exe.
+        /// </summary>
+        [Fact]
+        public void FileInstallers_AddACabWithDismAndAnMsuWithWusa_AndReportAPackageNotForThisMachine()
+        {
+            using (var scope = NewMachine())
+            {
+                var log = new MspLogT<MspLogTypeBase>();
+                var files = new[] { "windows10.0-kb5034122-x64.cab", "windows10.0-kb5034203-x64.msu", "windows10.0-kb4000000-x64.msu" }
+                    .Select(name => Path.Combine(scope.Folder, name)).ToList();
+                files.ForEach(file => File.WriteAllText(file, "package"));
+                var actions = files.Select(file => new PME.Contracts.ActionManager.Action()).ToList();
+
+                new DismInstaller(log, new OsUtility()).Install(actions[0], files[0], null);
+                new WusaInstaller(log, new OsUtility()).Install(actions[1], files[1], null);
+                new WusaInstaller(log, new OsUtility()).Install(actions[2], files[2], null);
+
+                Assert.Null(actions[0].Error);
+                Assert.Null(actions[1].Error);
+                Assert.True(IsInstalled(Missing1) && IsInstalled(Missing2));
+                Assert.Contains("windows10.0-kb4000000-x64.msu is not applicable to your computer", actions[2].Error);
             }
         }
     }
