@@ -54,16 +54,10 @@ namespace PME.Tests.ActionManager
             Assert.True(invalidData.RecacheFiles);
 
             Assert.Equal("Process exited with code 9", Install("exit 9").Error);
+            Assert.Equal("disk full", Install("echo 'disk full' >&2; exit 7").Error?.Trim());
 
             // Less than a minute left gives a wait of 0 minutes.
             Assert.Equal("Failed, process reached its timeout [0]", Install("sleep 2", DateTime.Now.AddSeconds(30)).Error);
-        }
-
-        [Fact(Skip = "Fault: ExternalProcessAction.ParseResult reads IProcessWrapper.StandardError twice, and "
-            + "ProcessWrapper reads the stream to its end on each read, so the error is the empty second read")]
-        public void RunExternalProcess_TakesTheErrorOfAnUnknownCodeFromStandardError()
-        {
-            Assert.Equal("disk full", Install("echo 'disk full' >&2; exit 7").Error?.Trim());
         }
 
         /// <summary>

@@ -84,9 +84,11 @@ namespace PME.ActionManager.ActionHandlers
             var msiErrorCodeInfo = MsiExecErrorCodeHelper.GetMsiErrorCodeInfo(process.ExitCode);
             if (msiErrorCodeInfo == null)
             {
-                action.Error = string.IsNullOrEmpty(process.StandardError)
+                // The stream can be read to its end only once.
+                var standardError = process.StandardError;
+                action.Error = string.IsNullOrEmpty(standardError)
                     ? string.Format("Process exited with code {0}", process.ExitCode)
-                    : process.StandardError;
+                    : standardError;
                 return;
             }
             if (msiErrorCodeInfo.Reboot)
