@@ -84,7 +84,7 @@ namespace PME.ActionManager.ActionHandlers
             var msiErrorCodeInfo = MsiExecErrorCodeHelper.GetMsiErrorCodeInfo(process.ExitCode);
             if (msiErrorCodeInfo == null)
             {
-                // Read once: a second read of the stream gives an empty string.
+                // The stream can be read to its end only once.
                 var standardError = process.StandardError;
                 action.Error = string.IsNullOrEmpty(standardError)
                     ? string.Format("Process exited with code {0}", process.ExitCode)
