@@ -31,7 +31,8 @@ namespace PME.Contracts.ActionManager
         Uninstallation = 2,
         PreDownload = 3,
         InstallAndUninstall = 4,
-        FILE = 5
+        FILE = 5,
+        Update = 6
     }
 
     /// <summary>

@@ -26,13 +26,14 @@ namespace PME.ActionManager.ActionHandlers.MseDefinitionUpdateActionHandler
                 {
                     _logger.Debug($"{ClassName}.ExecuteImpl => Installing MS Essentials Definition Updates...");
                     // A single Install action runs the updater for every action in the batch, and
-                    // another Install action repeats the whole run.
+                    // another Install action repeats the whole run. Update actions are accepted
+                    // without doing anything.
                     foreach (var installActionWithMetadata in actionsWithMetadata)
                     {
                         _definitionUpdateInstaller.Run(installActionWithMetadata.Action, killTime);
                     }
                 }
-                else
+                else if(actionWithMetadata.Action.ActionType != ActionType.Update)
                 {
                     actionWithMetadata.Action.Error = $"Action {actionWithMetadata.Action.ActionType} for MS Essentials Definition Updates is not supported";
                 }

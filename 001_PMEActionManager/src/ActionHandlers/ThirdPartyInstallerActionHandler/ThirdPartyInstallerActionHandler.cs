@@ -64,12 +64,12 @@ namespace PME.ActionManager.ActionHandlers.ThirdPartyInstallerActionHandler
         }
 
         /// <summary>
-        /// Installs for a GUID that is already installed are skipped and marked
+        /// Installs and updates for a GUID that is already installed are skipped and marked
         /// IsSkippedInstallation. Other action types use the base check.
         /// </summary>
         protected override bool ActionPreCheck(ActionWithMetadata actionWithMetadata)
         {
-            if (actionWithMetadata.Action.ActionType == ActionType.Installation)
+            if (actionWithMetadata.Action.ActionType == ActionType.Installation || actionWithMetadata.Action.ActionType == ActionType.Update)
             {
                 bool patchAlreadyInstalled = _thirdPartyPatchWrapper.ReadInstalledUpdates()
                     .ToList()
