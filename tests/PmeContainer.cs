@@ -60,6 +60,7 @@ namespace PME.Tests
             container.Register(Component.For<IFileSystem>().ImplementedBy<FileSystem>());
             container.Register(Component.For<IWuaProxy>().ImplementedBy<WuaProxy>().LifestyleTransient());
             container.Register(Component.For<IRepositoryProvider<WuaOfflineMetadataRow>>().ImplementedBy<WuaOfflineMetadataRepositoryProvider>());
+            container.Register(Component.For<IWuaOfflineEngine>().ImplementedBy<WuaOfflineEngine>());
             container.Register(Component.For<IRepositoryProvider<PatchPrerequisite>>().ImplementedBy<PatchPrerequisiteMetadataRepositoryProvider>());
             container.Register(Component.For<IFeatureUpdatesPatternRepositoryProvider>().ImplementedBy<FeatureUpdatesPatternRepositoryProvider>().LifestyleTransient());
 

@@ -78,7 +78,7 @@ namespace System.Management
     /// <summary>
     /// The result of a query; it can be enumerated again after the searcher is disposed.
     /// </summary>
-    public class ManagementObjectCollection : IEnumerable, IDisposable
+    public class ManagementObjectCollection : IEnumerable
     {
         private readonly List<ManagementObject> _objects;
 
@@ -88,10 +88,6 @@ namespace System.Management
         }
 
         public IEnumerator GetEnumerator() => _objects.GetEnumerator();
-
-        public void Dispose()
-        {
-        }
     }
 
     public class ManagementObject
@@ -112,7 +108,7 @@ namespace System.Management
         internal object Find(string propertyName) => _properties.TryGetValue(propertyName, out var value) ? value : null;
     }
 
-    public class ManagementException : SystemException
+    internal class ManagementException : SystemException
     {
         public ManagementException(string message) : base(message)
         {

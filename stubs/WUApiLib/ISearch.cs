@@ -10,11 +10,6 @@ namespace WUApiLib
     /// </summary>
     public interface IUpdateSession3
     {
-        /// <summary>
-        /// Locale identifier of the session's texts.
-        /// </summary>
-        uint UserLocale { get; set; }
-
         IUpdateSearcher CreateUpdateSearcher();
 
         IUpdateDownloader CreateUpdateDownloader();

@@ -21,8 +21,6 @@ namespace WUApiLib
             _items.AddRange(items);
         }
 
-        public string this[int index] => _items[index];
-
         public int Count => _items.Count;
 
         /// <summary>

@@ -1,13 +1,8 @@
 using System.Threading;
-using MspPlatform.Contracts.Logging;
 using PME.Contracts.Common;
 using PME.Contracts.QueryManager.DataProviders;
-using PME.Core.Configuration;
-using PME.Core.Logging;
-using PME.Core.Wua;
 using PME.QueryManager.DataProviders.SecurityOnlyUpdatesProvider;
 using PME.QueryManager.DataProviders.WuaDataProvider;
-using PME.QueryManager.WuaOffline;
 using Xunit;
 
 namespace PME.Tests.QueryManager
@@ -23,15 +18,12 @@ namespace PME.Tests.QueryManager
             using (var container = PmeContainer.Create())
             {
                 var wua = new WuaDataProvider(container);
-                // PME.QueryManager has no IWuaOfflineEngine implementation yet.
-                var wuaOffline = new WuaOfflineDataProvider("WuaOfflineDataProvider",
-                    container.Resolve<IMspLogT<MspLogTypePmeQueryManager>>(), container.Resolve<IWuaServiceWrapper>(),
-                    container.Resolve<IRepositoryProvider<WuaOfflineMetadataRow>>(), container.Resolve<IPmeConfigProvider>(), null);
+                var wuaOffline = new WuaOfflineDataProvider(container);
                 var securityOnly = new SecurityOnlyUpdatesProvider(container);
                 var skipped = new (IDataProvider Provider, DetectionMode Mode)[]
                 {
                     (wua, DetectionMode.Offline),
-                    (wuaOffline, DetectionMode.Offline),
+                    (wuaOffline, DetectionMode.Hybrid),
                     (wuaOffline, DetectionMode.WuaOnly),
                     (securityOnly, DetectionMode.WuaOnly)
                 };

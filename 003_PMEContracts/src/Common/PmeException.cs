@@ -23,7 +23,7 @@ namespace PME.Contracts.Common
         }
 
         /// <summary>
-        /// Derived errors must always pass a message and an inner exception.
+        /// For derived errors that pass a message and an inner exception.
         /// </summary>
         protected PmeException(string message, Exception ex) : base(message, ex)
         {

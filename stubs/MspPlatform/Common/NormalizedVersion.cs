@@ -6,7 +6,7 @@ using System.Xml.Serialization;
 
 namespace MspPlatform.Contracts.Common
 {
-    public class NormalizedVersion : IComparable<NormalizedVersion>
+    public class NormalizedVersion
     {
         private int[] _parts = { 0, 0 };
 
@@ -60,7 +60,7 @@ namespace MspPlatform.Contracts.Common
 
         private int Part(int index) => index < _parts.Length ? _parts[index] : 0;
 
-        public int CompareTo(NormalizedVersion other)
+        private int CompareTo(NormalizedVersion other)
         {
             if (other is null)
             {

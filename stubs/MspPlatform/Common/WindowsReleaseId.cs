@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 
 namespace MspPlatform.Contracts.Common
 {
-    public class WindowsReleaseId : IComparable<WindowsReleaseId>, IComparable
+    public class WindowsReleaseId : IComparable<WindowsReleaseId>
     {
         private const string ReleaseIdPattern = @"\d{2}(?:\d{2}|H[12])";
         private readonly string _id;
@@ -41,8 +41,6 @@ namespace MspPlatform.Contracts.Common
         }
 
         public int CompareTo(WindowsReleaseId other) => other is null ? 1 : SortKey.CompareTo(other.SortKey);
-
-        public int CompareTo(object obj) => CompareTo(obj as WindowsReleaseId);
 
         public override bool Equals(object obj) => obj is WindowsReleaseId other && string.Equals(_id, other._id, StringComparison.OrdinalIgnoreCase);
 

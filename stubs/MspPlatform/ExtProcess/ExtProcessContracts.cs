@@ -45,11 +45,11 @@ namespace MspPlatform.Contracts.ExtProcess
             TempDir = tempDir;
         }
 
-        public CancellationToken CancellationToken { get; }
+        internal CancellationToken CancellationToken { get; }
 
-        public TimeSpan Timeout { get; }
+        internal TimeSpan Timeout { get; }
 
-        public string TempDir { get; }
+        internal string TempDir { get; }
     }
 
     /// <summary>
@@ -59,8 +59,7 @@ namespace MspPlatform.Contracts.ExtProcess
     {
         Success = 0,
         Completed = Success,
-        UnhandledException = 1,
-        Timeout = 2
+        UnhandledException = 1
     }
 
     /// <summary>

@@ -114,10 +114,6 @@ namespace MspPlatform.Contracts.Rpc
 
     public class JsonRpc20Error
     {
-        public JsonRpc20Error(JsonRpc20ErrorCode code, string message) : this(code, message, null)
-        {
-        }
-
         [JsonConstructor]
         public JsonRpc20Error(JsonRpc20ErrorCode code, string message, object data)
         {

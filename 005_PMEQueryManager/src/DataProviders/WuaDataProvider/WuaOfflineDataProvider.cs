@@ -65,7 +65,7 @@ namespace PME.QueryManager.DataProviders.WuaDataProvider
         public DataProviderResult GetResult(DataProviderContext context)
         {
             //Execute only in configured modes
-            if (context.DetectionMode != DetectionMode.Hybrid
+            if (context.DetectionMode != DetectionMode.Offline
                 && context.DetectionMode != DetectionMode.Online)
             {
                 _logger.Info($"{FullClassName}.GetResult => {Name} is not executed in {context.DetectionMode} detection mode");
