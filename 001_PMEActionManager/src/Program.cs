@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using MspPlatform.Contracts.Logging;
-using PME.ActionManager.Model;
 using PME.Contracts.ActionManager;
 using PME.Contracts.ActionManager.ActionDelegator;
 using PME.Core.Logging;
@@ -16,9 +16,10 @@ namespace PME.ActionManager
     {
         private static readonly Object ActionsInProgressLock = new Object();
         /// <summary>
-        /// Holds every StartActions run still going, so StopAllActions can cancel them all.
+        /// Holds the token source of every StartActions run still going, so StopAllActions can
+        /// cancel them all.
         /// </summary>
-        private static IList<ActionInProgress> ActionsInProgress { get; } = new List<ActionInProgress>();
+        private static IList<CancellationTokenSource> ActionsInProgress { get; } = new List<CancellationTokenSource>();
         private readonly IMspLog _logger;
         private readonly IActionDelegator _actionDelegator;
         private const string FullClassName = "PME.ActionManager.Program";
@@ -37,7 +38,7 @@ namespace PME.ActionManager
         {
             _logger.Debug($"Enter >>> {FullClassName}.StartActions()");
 
-            ActionInProgress actionInProgress = new ActionInProgress();
+            var actionInProgress = new CancellationTokenSource();
 
             // Registered before running so a StopAllActions call can cancel it.
             lock (ActionsInProgressLock)
@@ -47,7 +48,7 @@ namespace PME.ActionManager
 
             try
             {
-                _actionDelegator.Execute(actionInProgress.CancellationTokenSource.Token, parameters);
+                _actionDelegator.Execute(actionInProgress.Token, parameters);
             }
             finally
             {
@@ -70,9 +71,9 @@ namespace PME.ActionManager
 
             lock (ActionsInProgressLock)
             {
-                foreach (ActionInProgress actionInProgress in ActionsInProgress)
+                foreach (var actionInProgress in ActionsInProgress)
                 {
-                    actionInProgress.CancellationTokenSource.Cancel();
+                    actionInProgress.Cancel();
                 }
             }
 
