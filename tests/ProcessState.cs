@@ -36,7 +36,8 @@ namespace PME.Tests
             // Deepest first, so Dispose removes them in this order.
             foreach (var folder in new[]
             {
-                Constants.TempFullPath, Path.Combine(Constants.PmeDataLocation, Constants.ConfigDir), Constants.PmeDataLocation,
+                Constants.TempFullPath, Path.Combine(Constants.PmeDataLocation, Constants.ConfigDir),
+                Path.Combine(Constants.PmeDataLocation, Constants.ArchivesDir), Constants.PmeDataLocation,
                 PlatformFolder
             })
             {

@@ -53,6 +53,7 @@ namespace PME.Tests.RpcServerApiWrapper
             {
                 File.WriteAllText(Path.Combine(scope.RepositoryFolder, $"kb{kb}.msu"), "update " + kb);
             }
+            Directory.CreateDirectory(Path.GetDirectoryName(ToolArchive));
             File.Copy(Path.Combine(scope.RepositoryFolder, "ThirdPartyPatchSetup.exe"), ToolArchive);
             scope.KeepFile(Path.Combine(Constants.PmeDataLocation, Constants.PersistenceDir, "ThirdPartyAdditionalInfo.xml"));
             return scope;

@@ -36,6 +36,7 @@ namespace PME.Tests.RpcServerApiWrapper
                 scope.KeepFile(file);
                 File.Delete(file);
             }
+            Directory.CreateDirectory(Path.Combine(Constants.PmeDataLocation, Constants.ConfigDir));
             File.WriteAllText(Path.Combine(Constants.PmeDataLocation, Constants.ConfigDir, "PmeConfig.xml"),
                 "<Configuration><FeatureFlagThreshold>1</FeatureFlagThreshold><ScanWaitIntervalInSeconds>1</ScanWaitIntervalInSeconds></Configuration>");
             scope.KeepFile(Path.Combine(Constants.PmeDataLocation, Constants.PersistenceDir, "CachedMetadata.xml"));
