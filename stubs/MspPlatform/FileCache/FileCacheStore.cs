@@ -36,13 +36,17 @@ namespace FileCacheServiceAgent.Interface.Client
         }
 
         /// <summary>
-        /// Fetches the URL into the cache under the id and remembers the URL; throws when it can't.
+        /// Fetches the URL into the cache under the id and, unless told not to, remembers the URL;
+        /// throws when it can't.
         /// </summary>
-        public static void Fetch(CacheAgentSettings settings, string id, string url)
+        public static void Fetch(CacheAgentSettings settings, string id, string url, bool remember = true)
         {
             var folder = Path.Combine(settings.CacheBasePath, id);
             Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(folder, "url"), url);
+            if (remember)
+            {
+                File.WriteAllText(Path.Combine(folder, "url"), url);
+            }
             // Fetched to a part file first, so the id never shows a half-written file.
             var part = Path.Combine(folder, Guid.NewGuid().ToString("N") + ".part");
             try
@@ -83,9 +87,11 @@ namespace FileCacheServiceAgent.Interface.Client
 
         /// <summary>
         /// Fetches the file of that name from the repository source into the cache under the id.
+        /// Its place in the source is not remembered, so a later fetch looks in the source as it
+        /// is set then.
         /// </summary>
         public static void FetchFromSource(CacheAgentSettings settings, string id, string name) =>
-            Fetch(settings, id, InSource(settings, name));
+            Fetch(settings, id, InSource(settings, name), false);
 
         /// <summary>
         /// Where a file of that name sits in the repository source.
