@@ -124,6 +124,7 @@ namespace PME.Core
            : base(info, context) { }
     }
 
+    [Serializable()]
     public class Pme008WuaWarning : PmeException
     {
         public override string PmeCode => "PME008";

@@ -78,7 +78,7 @@ namespace System.Management
     /// <summary>
     /// The result of a query; it can be enumerated again after the searcher is disposed.
     /// </summary>
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         private readonly List<ManagementObject> _objects;
 
@@ -88,6 +88,10 @@ namespace System.Management
         }
 
         public IEnumerator GetEnumerator() => _objects.GetEnumerator();
+
+        public void Dispose()
+        {
+        }
     }
 
     public class ManagementObject

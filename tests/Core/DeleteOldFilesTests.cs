@@ -42,6 +42,7 @@ namespace PME.Tests.Core
 
                     Run($"%MspProgramData%\\{name}/../{name}");
                     Run(scope.Folder);
+                    Run($"%MspProgramData%\\{scope.Folder}");
                     Assert.True(File.Exists(oldLog));
                     Assert.True(File.Exists(outsideLog));
 

@@ -96,6 +96,12 @@ namespace PME.Tests.RpcServerApiWrapper
         {
             using (var scope = NewMachine())
             {
+                // The third-party tool prints more than a pipe holds; it gets a minute a run.
+                File.WriteAllText(Path.Combine(scope.RepositoryFolder, "ThirdPartyCatalogue.xml"), "<ThirdPartyCatalogue><Vendor Name='Vendor' GUID='v1'>" +
+                    string.Concat(Enumerable.Range(0, 3000).Select(i => $"<Application Name='Application {i:D40}' />")) + "</Vendor></ThirdPartyCatalogue>");
+                var configuration = Path.Combine(Constants.PmeDataLocation, Constants.ConfigDir, "ThirdPartyPatchConfiguration.xml");
+                scope.KeepFile(configuration);
+                File.WriteAllText(configuration, "<ThirdPartyPatchConfiguration><QueryTimeoutInMinutes>1</QueryTimeoutInMinutes></ThirdPartyPatchConfiguration>");
                 var rmmFile = Path.Combine(scope.Folder, "scan.xml");
 
                 var rmm = Execute("Pme.StartScan", "outputFileName=" + rmmFile);

@@ -187,6 +187,16 @@ namespace PME.Tests.RpcServerApiWrapper
         }
 
         [Fact]
+        public void GetLatestVersion_AnswersNoVersion_WhenTheGlobalConfigurationIsEmpty()
+        {
+            using (var scope = NewScope())
+            {
+                scope.AddRepository(RepositoryGuids.PmeConfiguration, "pmeConfiguration", "");
+                Assert.Null((string)Execute("Pme.GetLatestVersion")["result"]["LatestVersion"]);
+            }
+        }
+
+        [Fact]
         public void GetLatestVersion_SubmitsTheInstaller_ResubmitsItOnAChecksumMismatch_ThenAnswersTheVerifiedCopy()
         {
             using (var scope = NewScope())

@@ -81,10 +81,16 @@ namespace PME.Core.ErrorHandler
                 /* groups[1] is the HRESULT*/
                 string hresult = m.Groups[1].ToString();
                 
-                // Convert throws FormatException on a captured token that is not hex, including an
-                // empty capture. Values above 0x7FFFFFFF wrap to negative ints, matching how the
-                // keys were built.
-                _errorInfoDictionary.TryGetValue(Convert.ToInt32(hresult, 16), out eInfo);
+                // A captured token that is not hex, including an empty capture, is an unknown
+                // code. Values above 0x7FFFFFFF wrap to negative ints, matching how the keys were
+                // built.
+                try
+                {
+                    _errorInfoDictionary.TryGetValue(Convert.ToInt32(hresult, 16), out eInfo);
+                }
+                catch (Exception e) when (e is FormatException || e is ArgumentException || e is OverflowException)
+                {
+                }
             }
 
             return eInfo;

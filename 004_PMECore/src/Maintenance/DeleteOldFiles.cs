@@ -135,8 +135,10 @@ namespace PME.Core.Maintenance
             foreach (var alias in allowedPaths.Keys)
             {
                 // The trailing backslash is required, so the bare alias is not accepted. A prefix
-                // of a longer name, such as "%RmmAgentX%", is not accepted either.
-                if (path.StartsWith(alias + "\\", StringComparison.InvariantCultureIgnoreCase))
+                // of a longer name, such as "%RmmAgentX%", is not accepted either. A rooted
+                // remainder would replace the alias root in Path.Combine, so it is not accepted.
+                if (path.StartsWith(alias + "\\", StringComparison.InvariantCultureIgnoreCase)
+                    && !Path.IsPathRooted(path.Substring(alias.Length + 1)))
                 {
                     return Path.Combine(allowedPaths[alias], path.Substring(alias.Length + 1));
                 }

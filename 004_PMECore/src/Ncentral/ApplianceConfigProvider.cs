@@ -31,9 +31,9 @@ namespace PME.Core.Ncentral
             {
                 try
                 {
-                    // FileMode.Open with default sharing takes a read-write handle, so this fails
-                    // if another process holds the file open.
-                    using (var fileStream = new FileStream(configFilePath, FileMode.Open))
+                    // Opened for reading only, sharing writes, so the agent may hold the file open
+                    // for writing meanwhile.
+                    using (var fileStream = new FileStream(configFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                     {
                         var serializer = new XmlSerializer(typeof(ApplianceConfig));
                         var config = serializer.Deserialize(fileStream) as ApplianceConfig;

@@ -46,8 +46,8 @@ namespace PME.Core.PmeGlobalConfiguration
 		{
 			try
 			{
-				// May return null if the base returns no items or the JSON deserializes to null.
-				return base.GetData().FirstOrDefault();
+				// No items, or JSON that deserializes to null, give the empty configuration too.
+				return base.GetData().FirstOrDefault() ?? new PmeGlobalConfiguration();
 			}
 			catch (Exception ex)
 			{

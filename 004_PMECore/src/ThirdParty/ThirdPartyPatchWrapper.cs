@@ -371,14 +371,20 @@ namespace PME.Core.ThirdParty
 
             // Exit code and output are not checked; success is judged later only by whether the
             // report file exists to be moved.
-            var process = Process.Start(psInfo);
-            // With the default 10 minutes this waits 10 * 60 * 1000 = 600000 ms; on timeout the
-            // process is left running.
-            if (!process.WaitForExit(_configuration.QueryTimeoutInMinutes * 60 * 1000))
+            using (var process = Process.Start(psInfo))
             {
-                string message = $"{ClassName}.ExecuteCommand => Process [{executable}] didn't finish within {_configuration.QueryTimeoutInMinutes} mins";
-                _logger.Error(message);
-                throw new Pme007ThirdPartyPatchTimesOutException(_configuration.QueryTimeoutInMinutes);
+                // The output is read as it comes, so a tool that writes more than the pipe holds
+                // is not blocked.
+                process.BeginOutputReadLine();
+                // With the default 10 minutes this waits 10 * 60 * 1000 = 600000 ms; on timeout the
+                // process is killed, so it cannot write the shared report files of the next run.
+                if (!process.WaitForExit(_configuration.QueryTimeoutInMinutes * 60 * 1000))
+                {
+                    process.Kill();
+                    string message = $"{ClassName}.ExecuteCommand => Process [{executable}] didn't finish within {_configuration.QueryTimeoutInMinutes} mins";
+                    _logger.Error(message);
+                    throw new Pme007ThirdPartyPatchTimesOutException(_configuration.QueryTimeoutInMinutes);
+                }
             }
         }
 
@@ -438,23 +444,32 @@ namespace PME.Core.ThirdParty
 
             try
             {
-                var process = Process.Start(psInfo);
-                // 10 seconds timeout, this extract self-extractable archive only takes miliseconds
-                if (process.WaitForExit(10_000))
+                using (var process = Process.Start(psInfo))
                 {
-                    // EXE extracted. Validate version after.
-                    var exeFilePath = Path.Combine(this.ExePath, ExeFileName);
-                    if (File.Exists(exeFilePath))
+                    process.BeginOutputReadLine();
+                    // 10 seconds timeout, this extract self-extractable archive only takes miliseconds
+                    if (process.WaitForExit(10_000))
                     {
-                        // prints version info:
-                        var verInfo = FileVersionInfo.GetVersionInfo(exeFilePath);
-                        _logger.TraceFormat("Successfully extracted [{0}] Version[{1}]", exeFilePath, verInfo.FileVersion);
+                        // EXE extracted. Validate version after.
+                        var exeFilePath = Path.Combine(this.ExePath, ExeFileName);
+                        if (File.Exists(exeFilePath))
+                        {
+                            // prints version info:
+                            var verInfo = FileVersionInfo.GetVersionInfo(exeFilePath);
+                            _logger.TraceFormat("Successfully extracted [{0}] Version[{1}]", exeFilePath, verInfo.FileVersion);
+                        }
+                        else
+                        {
+                            string message = $"{nameof(ThirdPartyPatchWrapper)}.{nameof(ExtractExe)} => exe file [{exeFilePath}] not found.";
+                            _logger.Error(message);
+                            throw new FileNotFoundException(message);
+                        }
                     }
                     else
                     {
-                        string message = $"{nameof(ThirdPartyPatchWrapper)}.{nameof(ExtractExe)} => exe file [{exeFilePath}] not found.";
-                        _logger.Error(message);
-                        throw new FileNotFoundException(message);
+                        // The old tool is already deleted, so an unfinished extraction leaves none.
+                        process.Kill();
+                        throw new TimeoutException($"{nameof(ThirdPartyPatchWrapper)}.{nameof(ExtractExe)} => extracting [{sfxLocation}] didn't finish within 10 seconds.");
                     }
                 }
             }

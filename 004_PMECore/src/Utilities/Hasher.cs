@@ -111,6 +111,10 @@ namespace PME.Core.Utilities
                 _logger.Error($"Hasher.ComputeHashFromByteArray => couldn't compute hash {ex.ToString()}");
                 return null;
             }
+            finally
+            {
+                sha256.Dispose();
+            }
         }
     }
 }

@@ -19,10 +19,11 @@ namespace PME.Core.Wmi
         public IEnumerable<ManagementObject> Get(string query)
         {
             using (var managementObjectSearcher = new ManagementObjectSearcher(query))
+            using (var managementObjectCollection = managementObjectSearcher.Get())
             {
-                // Cast is lazy, so the objects are read only when the caller enumerates the
-                // result.
-                return managementObjectSearcher.Get().Cast<ManagementObject>();
+                // The objects are read here, so the collection is released before the caller
+                // enumerates the result.
+                return managementObjectCollection.Cast<ManagementObject>().ToList();
             }
         }
 
@@ -35,8 +36,9 @@ namespace PME.Core.Wmi
         public IEnumerable<ManagementObject> Get(string scope, string query)
         {
             using (var managementObjectSearcher = new ManagementObjectSearcher(scope, query))
+            using (var managementObjectCollection = managementObjectSearcher.Get())
             {
-                return managementObjectSearcher.Get().Cast<ManagementObject>();
+                return managementObjectCollection.Cast<ManagementObject>().ToList();
             }
         }
     }

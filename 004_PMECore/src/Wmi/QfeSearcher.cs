@@ -96,9 +96,8 @@ namespace PME.Core.Wmi
             var result = kb;
             if (kb.StartsWith("KB", StringComparison.OrdinalIgnoreCase))
             {
-                // The prefix check ignores case but Replace is case-sensitive, so "kb123" keeps
-                // its "kb" and then fails to parse.
-                result = kb.Replace("KB", string.Empty);
+                // The prefix is removed whatever its case, so "kb123" gives "123".
+                result = kb.Substring(2);
             }
 
             // Anything after the first underscore is dropped, e.g. "KB123456_v2" becomes "123456".

@@ -199,7 +199,8 @@ namespace PME.Core.PatchPrerequisites.Objects
             EULA = agent.EULA;
             Description = agent.Description;
             ExitCodes = agent.ExitCodes;
-            // VendorGUID and VendorName are not copied, so a copy leaves them null.
+            VendorGUID = agent.VendorGUID;
+            VendorName = agent.VendorName;
             foreach (var installer in agent.InstallerFile)
             {
                 if (installer != null)
