@@ -112,14 +112,14 @@ namespace PME.QueryManager
                 // they stop.
                 result = StartScanInternal(parameters, scanInProgress.CancellationTokenSource.Token);
 
-                // CVEs are gathered even for a scan cancelled mid-way; the cancellation is only
-                // thrown afterwards, discarding the result.
-                AddCves(result);
-
+                // A scan cancelled mid-way throws before its CVEs are gathered, since gathering
+                // saves them as delivered and the cancellation discards the result.
                 if (scanInProgress.CancellationTokenSource.IsCancellationRequested)
                 {
                     throw new OperationCanceledException(scanInProgress.CancellationTokenSource.Token);
                 }
+
+                AddCves(result);
             }
             finally
             {

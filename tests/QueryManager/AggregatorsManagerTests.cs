@@ -51,6 +51,35 @@ namespace PME.Tests.QueryManager
         }
 
         [Fact]
+        public void FeatureUpdatesAggregator_KeepsOneRowPerRelease()
+        {
+            var f1 = Row("Fu", "DataProviderType", "Fu", "Guid", "f1", "Title", "Feature update to Windows 10, version 22H2");
+            var f2 = Row("Fu", "DataProviderType", "Fu", "Guid", "f2", "Title", "Feature update to Windows 10 Enterprise, version 22H2");
+            var f3 = Row("Fu", "DataProviderType", "Fu", "Guid", "f3", "Title", "Feature update to Windows 10, version 21H2");
+            var rows = new List<MetadataRow> { f1, f2, f3 };
+
+            Aggregate("<FeatureUpdatesAggregator name='Fu'><FeatureUpdatesDataProviderType>Fu</FeatureUpdatesDataProviderType>" +
+                "<WuaDataProviderType>Wua</WuaDataProviderType><OutputDataProviderType>Out</OutputDataProviderType></FeatureUpdatesAggregator>", rows);
+
+            Assert.Equal(new[] { f1, f3 }, rows);
+            Assert.Equal("Out", f1.Fields["DataProviderType"]);
+        }
+
+        [Fact]
+        public void CumulativeUpdatesAggregator_MatchesByKb_PastASecondaryRowWithoutKb()
+        {
+            var cu = Row("Cu", "Guid", "cu", "Title", "2024-01 Cumulative Update (KB5034122)", "Kb", "5034122");
+            var w1 = Row("Wua", "Guid", "w1", "Title", "Other update", "Kb", null);
+            var w2 = Row("Wua", "Guid", "w2", "Title", "2024-01 Cumulative Update for Windows 10 (KB5034122)", "Kb", "5034122");
+            var rows = new List<MetadataRow> { cu, w1, w2 };
+
+            Aggregate("<CumulativeUpdatesAggregator name='Cu' primary='Cu' secondary='Wua' />", rows);
+
+            Assert.Equal(new[] { cu, w1 }, rows);
+            Assert.Equal("w2", cu.Fields["Guid"]);
+        }
+
+        [Fact]
         public void Aggregate_FailsOnConfigurationErrors()
         {
             List<MetadataRow> Rows() => new List<MetadataRow> { Row("Wua", "Kb", "100"), Row("Security", "Kb", "100") };

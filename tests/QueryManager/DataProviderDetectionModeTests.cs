@@ -59,6 +59,24 @@ namespace PME.Tests.QueryManager
         }
 
         [Fact]
+        public void WuaDataProvider_WithoutFileUrls_ReturnsTheRowsWithoutTheirFiles()
+        {
+            using (var scope = NewMachine())
+            using (var container = PmeContainer.Create())
+            {
+                File.WriteAllText(Path.Combine(scope.Folder, "Catalogue.xml"),
+                    "<WuaCatalogue><Updates>" + RpcServerApiWrapper.ScanJobsTests.Update(Known, "5034122", false) + "</Updates></WuaCatalogue>");
+                var provider = new WuaDataProvider(container) { SearchCriteria = "IsInstalled=0", WithoutFileUrls = true };
+
+                var result = provider.GetResult(new DataProviderContext(CancellationToken.None) { DetectionMode = DetectionMode.Hybrid });
+
+                var row = Assert.IsType<WuaMetadataRow>(Assert.Single(result.Data));
+                Assert.Equal(Known, row.Guid);
+                Assert.True(string.IsNullOrEmpty(row.FileUrl));
+            }
+        }
+
+        [Fact]
         public void WuaOfflineDataProvider_ReturnsTheMetadataRowsTheAgentKnows_WithTheirFiles()
         {
             using (NewMachine())

@@ -32,5 +32,26 @@ namespace PME.Tests.QueryManager
 
             Assert.Equal(new[] { r1, r3 }, rows);
         }
+
+        [Fact]
+        public void SsuFilter_RemovesEverySsuOlderThanTheLatestInstalledOne()
+        {
+            MetadataRow Ssu(string month, string architecture, bool installed) =>
+                Row("Wua", "Title", $"{month} Servicing Stack Update for Windows 10 Version 22H2 for {architecture}-based Systems", "IsInstalled", installed);
+            var x64 = Ssu("2024-01", "x64", false);
+            var x86 = Ssu("2024-01", "x86", false);
+            var installed = Ssu("2024-02", "x64", true);
+            var newer = Ssu("2024-03", "x64", false);
+            var rows = new List<MetadataRow> { x64, x86, installed, newer };
+
+            using (var container = PmeContainer.Create())
+            {
+                var provider = new XmlWorkflowConfigurationProvider(container, "<QueryManager><Filters><SsuFilter name='Ssu' /></Filters></QueryManager>");
+                new FiltersManager(container.Resolve<IMspLogT<MspLogTypePmeQueryManager>>(), provider)
+                    .Filter(CancellationToken.None, rows, new Dictionary<string, object>());
+            }
+
+            Assert.Equal(new[] { installed, newer }, rows);
+        }
     }
 }

@@ -145,6 +145,17 @@ namespace PME.Tests.RpcServerApiWrapper
         {
             using (var scope = NewMachine())
             {
+                var cveHashes = Path.Combine(Constants.CveLocation, "CveHash.txt");
+                scope.KeepFile(cveHashes);
+                if (File.Exists(cveHashes))
+                {
+                    File.Delete(cveHashes);
+                }
+                scope.AddRepository(RepositoryGuids.DailyMetadata, new Dictionary<string, string>
+                {
+                    ["VulnerabilityData.xml"] = "<Vulnerabilities><Vulnerability><Kb>5034122</Kb><CveId>CVE-2024-20666</CveId></Vulnerability></Vulnerabilities>",
+                    ["WuaOfflineMetadata.xml"] = "<WuaOfflineMetadata />", ["PatchDirectives.xml"] = "<PatchDirectives />"
+                });
                 var running = Task.Run(() => Execute("Pme.StartScan", "outputFileName=" + Path.Combine(scope.Folder, "a.xml")));
                 // The first scan waits for the third-party tool's installer to be fetched (15 s).
                 Task.Delay(3000).Wait();
@@ -156,6 +167,11 @@ namespace PME.Tests.RpcServerApiWrapper
                 Assert.NotNull(stop["result"]);
                 Assert.Contains("canceled", (string)running.Result["error"]["message"]);
                 Assert.Contains("canceled", (string)waiting.Result["error"]["message"]);
+                // The stopped scans delivered no CVE, so the next scan reports it.
+                var nCentralFile = (string)Execute("Pme.StartScan", "ClientAdapter=NCentralAdapter")["result"]["FileName"];
+                var scan = File.ReadAllText(nCentralFile);
+                File.Delete(nCentralFile);
+                Assert.Contains("CVE-2024-20666", scan);
             }
         }
     }

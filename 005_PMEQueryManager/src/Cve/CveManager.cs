@@ -43,9 +43,13 @@ namespace PME.QueryManager.Cve
             var cveSet = GetCvesForKbs(kbs).ToList();
             var initialCveListCount = cveSet.Count;
 
-            // Removes cached CVEs from cveSet in place.
-            FilterCachedCves(cveSet);
-            SaveCveHashes(cveSet);
+            // Removes cached CVEs from cveSet in place. Both steps run under one lock, so two calls
+            // with the same KBs cannot both see the same CVEs as new.
+            lock (_lockObj)
+            {
+                FilterCachedCves(cveSet);
+                SaveCveHashes(cveSet);
+            }
 
             _logger.Debug($"{ClassName}.GetNewCvesAndSaveDelta => Found {initialCveListCount} CVEs for {kbs.Count()} KBs. " +
                           $"{initialCveListCount - cveSet.Count} CVEs already cached. Returned {cveSet.Count} CVEs.");

@@ -77,12 +77,11 @@ namespace PME.QueryManager.Aggregators.CumulativeUpdatesAggregator
 
             var primaryKb = GetRowKb(primaryRow);
 
-            // Matches on the same title or, when the primary has a KB, the same KB. A secondary
-            // row that has a title but no KB field gives an empty string, which never equals a
-            // non-empty KB, so the call does not throw. One secondary row can match several
-            // primaries and is then queued more than once.
-            var secondaryRow = secondaryRows.FirstOrDefault(x => GetRowTitle(x).Equals(primaryTitle) ||
-                                                                 !string.IsNullOrEmpty(primaryKb) && GetRowKb(x).Equals(primaryKb));
+            // Matches on the same non-empty title or, when the primary has a KB, the same KB. A
+            // secondary row with no KB, or a KB that is not a string, never equals a non-empty
+            // KB. One secondary row can match several primaries and is then queued more than once.
+            var secondaryRow = secondaryRows.FirstOrDefault(x => !string.IsNullOrEmpty(primaryTitle) && GetRowTitle(x).Equals(primaryTitle) ||
+                                                                 !string.IsNullOrEmpty(primaryKb) && primaryKb.Equals(GetRowKb(x)));
 
             if (secondaryRow == null)
             {

@@ -83,9 +83,9 @@ namespace PME.QueryManager.Aggregators.FeatureUpdatesAggregator
                                                               && m.Fields[PME.Contracts.QueryManager.MetadataRowFieldName.UpdateCategoryGuid] is Guid
                                                               && (Guid) m.Fields[PME.Contracts.QueryManager.MetadataRowFieldName.UpdateCategoryGuid] == UpgradesCategoryGuid);
 
-         // ToDictionary throws if two rows resolve to the same release id, including two titles
-         // with no match, which both give an empty id.
-         var toKeep = featureUpdatesRows.ToDictionary(m => new WindowsReleaseId(ResolveReleaseId(m)));
+         // One row per release id: of rows that resolve to the same id, including titles with no
+         // match, which all give an empty id, the first is kept and the others are removed.
+         var toKeep = featureUpdatesRows.GroupBy(m => new WindowsReleaseId(ResolveReleaseId(m))).ToDictionary(g => g.Key, g => g.First());
 
          var wuaReleaseId = wuaFeatureUpdate == null ? null : new WindowsReleaseId(ResolveReleaseId(wuaFeatureUpdate));
 

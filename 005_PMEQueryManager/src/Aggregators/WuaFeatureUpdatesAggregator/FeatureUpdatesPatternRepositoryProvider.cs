@@ -46,7 +46,8 @@ namespace PME.QueryManager.Aggregators.WuaFeatureUpdatesAggregator
             EnsureFuPatternsInitialization();
             // ClassificationId is compared ordinally to the raw string, so the same GUID in
             // different case or brace form does not match; a null title is matched as empty.
-            return _fuPatterns.Any(x => x.ClassificationId == categoryId && System.Text.RegularExpressions.Regex.IsMatch(title ?? string.Empty, x.RegexPattern));
+            // Patterns that failed to load match nothing.
+            return _fuPatterns != null && _fuPatterns.Any(x => x.ClassificationId == categoryId && System.Text.RegularExpressions.Regex.IsMatch(title ?? string.Empty, x.RegexPattern));
         }
 
         /// <summary>

@@ -138,6 +138,11 @@ namespace PME.QueryManager.DataProviders.RegistryDataProvider
             var packages = _registryUtility.GetSubKeyNames(RegistryHiveId.LocalMachine64,
                 @"SOFTWARE\Microsoft\Windows\CurrentVersion\Component Based Servicing\Packages");
 
+            // Only states 112 and 96 are kept, and 96 is the value this class marks as waiting
+            // for reboot. The visibility values are kept as given.
+            var currentState = new[] { 112, 96 };
+            var visibility = new[] { 1, 2 };
+
             // A package passes three checks before it is kept: the name test, the InstallClient
             // test, and a MUM file that parses or is absent.
             for (int i = 0; i < packages.Length; i++)
@@ -174,27 +179,27 @@ namespace PME.QueryManager.DataProviders.RegistryDataProvider
 
                 int index;
                 // The first row seen for a KB wins; later packages with the same KB are discarded,
-                // not merged.
+                // not merged, unless the state filter below would drop the first one.
                 bool contains = ContainsRegistryMetadataRow(ref result, iur, out index);
                 if (iur.IsValidKb() && iur.IsValidName() && !contains)
                 {
                     result.Add(iur);
+                }
+                else if (contains && iur.IsValidName() &&
+                    !(currentState.Contains(result[index].CurrentState) && visibility.Contains(result[index].Visibility)))
+                {
+                    result[index] = iur;
                 }
             }
 
             AddOrigin(ref result, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Component Based Servicing\Packages");
             PrintUpdates(ref result, "Result from Component Based Servicing", true);
 
-            // The state filter runs after duplicates are removed, so a filtered-out first package
-            // can hide a later package with the same KB that would have passed.
+            // The state filter runs after duplicates are removed; a package it would drop has
+            // already given way to a later package with the same KB.
             var internalResult = new List<RegistryMetadataRow>();
             foreach (var r in result)
             {
-                // Only states 112 and 96 are kept, and 96 is the value this class marks as waiting
-                // for reboot. The visibility values are kept as given.
-                var currentState = new[] { 112, 96 };
-                var visibility = new[] { 1, 2 };
-
                 if (currentState.Contains(r.CurrentState) && visibility.Contains(r.Visibility))
                 {
                     internalResult.Add(r);
@@ -506,7 +511,8 @@ namespace PME.QueryManager.DataProviders.RegistryDataProvider
             catch (System.Exception ex)
             {
                 _logger.DebugFormat("RUR::ExtractUpdates => Exception: {0}", ex.ToString());
-                key.Close();
+                // A subkey gone after listing arrives as null.
+                key?.Close();
                 return;
             }
             // Only keys holding values become rows; pure container keys are skipped.

@@ -173,10 +173,10 @@ namespace PME.QueryManager.DataProviders.RegistryDataProvider
             }
 
             string kb = str.Substring(kbIndex);
-            // Cuts only the final character and returns true without checking the result; a
-            // one-character remainder yields "S".
+            // Cuts only the final character; the result must be a valid KB, so an "sp" inside an
+            // ordinary word does not count.
             KbWithPrefix = kb.Substring(0, kb.Length - 1);
-            return true;
+            return IsValidKb();
         }
     }
 }

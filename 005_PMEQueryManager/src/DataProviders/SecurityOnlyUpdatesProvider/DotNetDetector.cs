@@ -71,21 +71,22 @@ namespace PME.QueryManager.DataProviders.SecurityOnlyUpdatesProvider
                     {
                         // A subkey that cannot be opened gives null here, and the catch below then
                         // ends the whole scan, so versions after it are lost.
-                        var versionKey = key.OpenSubKey(versionName);
+                        using (var versionKey = key.OpenSubKey(versionName))
+                        {
+                            // A missing Version value becomes an empty string, and the DotNetRegistry
+                            // constructor cannot parse that into a Version, so the exception ends the
+                            // whole loop, not just this key.
+                            var version = (string) versionKey.GetValue("Version", "");
+                            var sp = versionKey.GetValue("SP", "").ToString();
+                            var install = versionKey.GetValue("Install", "").ToString();
 
-                        // A missing Version value becomes an empty string, and the DotNetRegistry
-                        // constructor cannot parse that into a Version, so the exception ends the
-                        // whole loop, not just this key.
-                        var version = (string) versionKey.GetValue("Version", "");
-                        var sp = versionKey.GetValue("SP", "").ToString();
-                        var install = versionKey.GetValue("Install", "").ToString();
+                            // Keys without Install set to 1 are skipped, including keys such as v4
+                            // whose values sit in child keys.
+                            if (install != "1")
+                                continue;
 
-                        // Keys without Install set to 1 are skipped, including keys such as v4
-                        // whose values sit in child keys.
-                        if (install != "1")
-                            continue;
-
-                        installedDotNet.Add(new DotNetRegistry(versionName, version, sp, install));
+                            installedDotNet.Add(new DotNetRegistry(versionName, version, sp, install));
+                        }
                     }
                 }
             }

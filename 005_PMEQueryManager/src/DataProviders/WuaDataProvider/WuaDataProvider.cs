@@ -258,9 +258,7 @@ namespace PME.QueryManager.DataProviders.WuaDataProvider
             }
             finally
             {
-                // The bypass is checked again here against a fresh read of the configuration. If
-                // the setting was turned off between the two reads, a value lifted earlier is not
-                // restored.
+                // A value lifted earlier is restored even if the setting was turned off since.
                 RestoreWsusGpo(doNotConnectFlag);
                 RestoreAndUpdateWua();
             }
@@ -479,6 +477,7 @@ namespace PME.QueryManager.DataProviders.WuaDataProvider
             UserLocale = Convert.ToUInt32(inputParams[nameof(UserLocale)]);
             OomFailSafe = Convert.ToBoolean(inputParams[nameof(OomFailSafe)]);
             OnlyUseWsus = Convert.ToBoolean(inputParams[nameof(OnlyUseWsus)]);
+            WithoutFileUrls = Convert.ToBoolean(inputParams[nameof(WithoutFileUrls)]);
 
             _logger.Debug($"Exit  <<< {FullClassName}.ProcessExtProcessInputParams()");
         }
@@ -806,11 +805,8 @@ namespace PME.QueryManager.DataProviders.WuaDataProvider
 
         private void RestoreWsusGpo(int doNotConnectFlag)
         {
-            if (!CanBypassWsusGpo())
-            {
-                return;
-            }
-
+            // The flag alone decides, not the configuration read again now: a policy value this
+            // scan changed is always put back.
             if (doNotConnectFlag == 1)
             {
                 var regEntry = new RegistryEntry(RegistryEntryHive.LocalMachine,

@@ -7,6 +7,7 @@ using PME.Core.Wua;
 using PME.Core.Logging;
 using PME.Core.Configuration;
 using PME.QueryManager.WuaOffline;
+using System;
 using System.Collections.Generic;
 using System.Linq;
 namespace PME.QueryManager.DataProviders.WuaDataProvider
@@ -160,9 +161,8 @@ namespace PME.QueryManager.DataProviders.WuaDataProvider
             //If any file is not msu, this is an old generation patch
             foreach (string url in wuaOfflineMetadataRow.FileUrls)
             {
-                // The check is case sensitive, so a URL ending in ".MSU" makes the patch count as
-                // old generation.
-                if (!url.EndsWith(".msu"))
+                // The check ignores case, so a URL ending in ".MSU" is an msu too.
+                if (!url.EndsWith(".msu", StringComparison.OrdinalIgnoreCase))
                 {
                     return true;
                 }

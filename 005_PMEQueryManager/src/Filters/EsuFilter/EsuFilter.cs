@@ -105,10 +105,8 @@ namespace PME.QueryManager.Filters.EsuFilter
                 }
                 catch (Exception e)
                 {
-                    // Reading Guid here throws KeyNotFoundException if the row lacks it, escaping
-                    // the catch.
                     _logger.Error($"{_className}.FilterMetadataByDate => Error in filtering data" + 
-                        $" [{row.Fields[MetadataRowFieldName.Guid]}]. {e}");
+                        $" [{MetadataRowUtilities.ResolveMetadataRowIdentifierPreferGuid(row)}]. {e}");
                 }
             }
             

@@ -60,13 +60,14 @@ namespace PME.QueryManager.Filters.SsuFilter
                 // string.
                 var regex = new Regex(@"\d{4}-\d{2}(?= Servicing Stack Update for Windows)");
 
-                Dictionary<string, MetadataRow> ssuKV = metadata.Where(x =>
+                // Several SSUs of one month (other architectures or OS versions) each keep a pair.
+                List<KeyValuePair<string, MetadataRow>> ssuKV = metadata.Where(x =>
                 {
                     if (x.Fields.ContainsKey(MetadataRowFieldName.Title))
                         return regex.IsMatch(x.Fields[MetadataRowFieldName.Title] as string ?? string.Empty);
 
                     return false;
-                }).ToDictionary(x => regex.Match(x.Fields[MetadataRowFieldName.Title] as string ?? string.Empty).Value);
+                }).Select(x => new KeyValuePair<string, MetadataRow>(regex.Match(x.Fields[MetadataRowFieldName.Title] as string ?? string.Empty).Value, x)).ToList();
 
                 var latestInstalledSsu = ssuKV
                     .Where(x => x.Value.Fields[MetadataRowFieldName.IsInstalled] != null && (bool)x.Value.Fields[MetadataRowFieldName.IsInstalled])
