@@ -1,6 +1,10 @@
+using System.Xml.Linq;
+using MspPlatform.Contracts.Logging;
+using PME.ActionManager.ActionDelegator;
 using PME.Contracts.ActionManager;
 using PME.Contracts.ActionManager.ActionDelegator;
 using PME.Contracts.CachedMetadataProvider;
+using PME.Core.Logging;
 using Xunit;
 
 namespace PME.Tests.ActionManager
@@ -43,6 +47,34 @@ namespace PME.Tests.ActionManager
                 Assert.Null(HandlerOf(ActionType.Uninstallation, "DriverUpdate"));
                 Assert.Null(HandlerOf(ActionType.InstallAndUninstall, "Wua"));
             }
+        }
+
+        [Fact]
+        public void Resolve_MatchesAValueTypedMetadataFieldByItsText()
+        {
+            using (var container = ActionManagerContainer.Create())
+            {
+                var resolver = new ActionHandlerResolver(container.Resolve<IMspLogT<MspLogTypePmeActionManager>>(), new Configuration(
+                    "<ActionHandlerResolver><UninstallActionHandler type='PME.ActionManager.ActionHandlers.UninstallHandler.UninstallActionHandler, PME.ActionManager'>" +
+                    "<Mapping><ActionType>Uninstallation</ActionType><IsInstalled>True</IsInstalled></Mapping></UninstallActionHandler></ActionHandlerResolver>"), container);
+                var installed = Item(ActionType.Uninstallation, "Wua");
+                installed.CachedMetadata.IsInstalled = true;
+
+                Assert.Equal("UninstallActionHandler", resolver.Resolve(installed)?.GetType().Name);
+                Assert.Null(resolver.Resolve(Item(ActionType.Uninstallation, "Wua")));
+            }
+        }
+
+        private sealed class Configuration : IActionHandlerResolverConfigurationProvider
+        {
+            private readonly string _xml;
+
+            public Configuration(string xml)
+            {
+                _xml = xml;
+            }
+
+            public XDocument GetConfiguration() => XDocument.Parse(_xml);
         }
     }
 }

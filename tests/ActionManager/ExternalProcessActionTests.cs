@@ -58,6 +58,8 @@ namespace PME.Tests.ActionManager
 
             // Less than a minute left gives a wait of 0 minutes.
             Assert.Equal("Failed, process reached its timeout [0]", Install("sleep 2", DateTime.Now.AddSeconds(30)).Error);
+            // So does a kill time already passed.
+            Assert.Equal("Failed, process reached its timeout [0]", Install("sleep 2", DateTime.Now.AddMinutes(-5)).Error);
         }
 
         /// <summary>

@@ -409,6 +409,12 @@ namespace PME.Tests.RpcServerApiWrapper
                     try
                     {
                         Scan(scope);
+                        // A file left by an earlier run is used as it is: a bad one fails the
+                        // checksum before any step, without taking the installation flag.
+                        Directory.CreateDirectory(workingFolder);
+                        File.WriteAllText(Path.Combine(workingFolder, esdName), "partial download");
+                        Assert.Contains("Installer file checksum error", Act(scope, "Pme.Install", update));
+                        Assert.False(File.Exists(flag));
 
                         var rmm = Act(scope, "Pme.Install", update);
 

@@ -62,9 +62,10 @@ namespace PME.ActionManager.ActionDelegator
                 foreach (var mappingField in resolverRow.MappingFields)
                 {
                     // A key missing from the property bag never matches, and comparison is exact
-                    // and case-sensitive against the trimmed configured value.
+                    // and case-sensitive against the trimmed configured value. Enum, integer and
+                    // boolean fields are compared in their text form, e.g. "True".
                     if (!propertyBag.ContainsKey(mappingField.Key)
-                        || (string)propertyBag[mappingField.Key] != mappingField.Value)
+                        || propertyBag[mappingField.Key]?.ToString() != mappingField.Value)
                     {
                         isMatch = false;
                         break;

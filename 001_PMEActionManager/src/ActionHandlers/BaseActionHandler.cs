@@ -410,18 +410,17 @@ namespace PME.ActionManager.ActionHandlers
         }
 
         /// <summary>
-        /// Minutes remaining until killTime, clamped to 0..1440 and truncated. A past, missing, or
-        /// under-one-minute deadline gives 60. For example, 90.7 minutes left gives 90.
+        /// Minutes remaining until killTime, clamped to 0..1440 and truncated, so a past or
+        /// under-one-minute deadline gives 0. A missing one gives 60. For example, 90.7 minutes
+        /// left gives 90.
         /// </summary>
         protected int ComputeTimeoutInMinutes(DateTime? killTime)
         {
             if (killTime.HasValue)
             {
+                // A kill time already passed leaves no time at all.
                 var timeLeftToFinalKill = Math.Min(Math.Max(killTime.Value.Subtract(DateTime.Now).TotalMinutes, 0), 1440);
-                if (timeLeftToFinalKill > 0)
-                {
-                    return (int)timeLeftToFinalKill;
-                }
+                return (int)timeLeftToFinalKill;
             }
             return 60;
         }

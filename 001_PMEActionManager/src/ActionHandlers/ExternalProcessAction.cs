@@ -61,11 +61,9 @@ namespace PME.ActionManager.ActionHandlers
         {
             if (killTime.HasValue)
             {
+                // A kill time already passed leaves no time at all.
                 var timeLeftToFinalKill = Math.Min(Math.Max(killTime.Value.Subtract(DateTime.Now).TotalMinutes, 0), 1440);
-                if (timeLeftToFinalKill > 0)
-                {
-                    return (int)timeLeftToFinalKill;
-                }
+                return (int)timeLeftToFinalKill;
             }
             return 60;
         }

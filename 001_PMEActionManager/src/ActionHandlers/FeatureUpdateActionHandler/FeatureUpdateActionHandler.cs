@@ -100,6 +100,9 @@ namespace PME.ActionManager.ActionHandlers.FeatureUpdateActionHandler
                 _logger.Error($"{ClassName}.ExecuteImpl => checksum of ESD file doesn't match, finishing installation.  Recache file for patch [{actionWithMetadata.Action.Guid}]");
                 actionWithMetadata.Action.Error = "Installer file checksum error";
                 actionWithMetadata.Action.RecacheFiles = true;
+                // No step runs on a bad file: the base cleanup deletes it and recaches it.
+                base.ActionCleanUp(actionWithMetadata);
+                return;
             }
 
             /* Setting global installation flag */
@@ -166,7 +169,7 @@ namespace PME.ActionManager.ActionHandlers.FeatureUpdateActionHandler
         private FeatureUpdateWorkflowContext InitContext(ActionWithMetadata actionWithMetadata)
         {
             // Takes the first resolved file as the ESD; the checksum check has already rejected
-            // lists with more than one entry.
+            // lists with no entry or more than one.
             var esdFile = ResolveLocalFilePaths(actionWithMetadata).First().Value;
             var workingDir = ResolveDownloadDirectory(actionWithMetadata.Action.Guid);
             return new FeatureUpdateWorkflowContext

@@ -65,9 +65,7 @@ namespace PME.ActionManager.ActionHandlers.UninstallHandler
             if (packageName == null && _metadata.Title != null && _metadata.Title.Contains(cumulativeTitle))
             {
                 Logger.Debug($"DISM Package Name for {_metadata.Kb} wasn't found, checking 'Package_for_RollupFix'...");
-                // This assumes every package has a non-null identity, unlike the null check in the
-                // first pass.
-                IEnumerable<DismPackage> filtered = packages.Where(p => p.PackageIdentity.StartsWith("Package_for_RollupFix"));
+                IEnumerable<DismPackage> filtered = packages.Where(p => p.PackageIdentity != null && p.PackageIdentity.StartsWith("Package_for_RollupFix"));
                 packageName = FindPackageByDescription(filtered, _metadata.Kb);
 
             }
@@ -78,7 +76,7 @@ namespace PME.ActionManager.ActionHandlers.UninstallHandler
                 (_metadata.Title.Contains(dotNetCumulativeTitle) || _metadata.Title.Contains(dotNetPreviewTitle)))
             {
                 Logger.Debug($"DISM Package Name for {_metadata.Kb} wasn't found, checking 'Package_for_DotNetRollup'...");
-                IEnumerable<DismPackage> filtered = packages.Where(p => p.PackageIdentity.StartsWith("Package_for_DotNetRollup"));
+                IEnumerable<DismPackage> filtered = packages.Where(p => p.PackageIdentity != null && p.PackageIdentity.StartsWith("Package_for_DotNetRollup"));
                 packageName = FindPackageByDescription(filtered, _metadata.Kb);
             }
 

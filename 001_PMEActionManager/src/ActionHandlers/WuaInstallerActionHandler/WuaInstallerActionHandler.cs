@@ -97,11 +97,11 @@ namespace PME.ActionManager.ActionHandlers.WuaInstallerActionHandler
                 // Issue: FU installation via PME shouldn't be allowed
                 // Causes: machines with Mspp present may sometimes fail to detect FU customization
                 // Fix: remove potential FU patches from unattended PME installation
-                var featureUpdate = FindFeatureUpdate(actionsWithMetadata);
+                var featureUpdate = FindFeatureUpdate(ActionsWithMetadata);
                 // An ActionWithMetadata equal to default means FirstOrDefault found no feature
-                // update. Only the first match is removed, so a second feature update in the same
-                // batch would still be installed.
-                if (!featureUpdate.Equals(default(ActionWithMetadata)))
+                // update. Each one found is removed, so no feature update in the batch is
+                // installed.
+                while (!featureUpdate.Equals(default(ActionWithMetadata)))
                 {
                     var featureUpdateRevisionId = GetFeatureUpdateRevisionId(featureUpdate);
                     var revisionIdRecord = (featureUpdateRevisionId != null) ? $" version {featureUpdateRevisionId} " : " ";
@@ -114,6 +114,7 @@ namespace PME.ActionManager.ActionHandlers.WuaInstallerActionHandler
                     // The removal affects only the internal list that is sent for installation.
                     // The caller's action still carries the error message set above.
                     ActionsWithMetadata.Remove(featureUpdate);
+                    featureUpdate = FindFeatureUpdate(ActionsWithMetadata);
                 }
 
                 // run install in an ext-process
@@ -274,7 +275,7 @@ namespace PME.ActionManager.ActionHandlers.WuaInstallerActionHandler
                 // Catching the OOM here lets the external process return a normal result carrying
                 // the flag. Execute can then retry through the fail-safe path instead of treating
                 // the run as a failed process.
-                return new WuaInstallResult { OomExceptionOccured = true, ActionsWithMetadata = ActionsWithMetadata };
+                return OomResult();
             }
 
             if (updatesToInstall.Count > 0)
@@ -847,13 +848,13 @@ namespace PME.ActionManager.ActionHandlers.WuaInstallerActionHandler
         {
             var candidates = ActionsWithMetadata.Select(CreateOomCandidate);
             // A null id means no candidate was picked. In that case nothing is retried, and the
-            // original actions come back still marked with the OOM flag.
+            // original actions come back failed, with the OOM flag.
             var troublemakerId = _oomTroublemakerPatternProvider.GuessOomTroublemaker(candidates);
 
             if (troublemakerId == null)
             {
                 _logger.Warn(ClassName + ".RunOomFailSafe => troublemaker wasn't detected. Cancelling installation");
-                return new WuaInstallResult { OomExceptionOccured = true, ActionsWithMetadata = ActionsWithMetadata };
+                return OomResult();
             }
 
             var actionsWithMetadata = new List<ActionWithMetadata>();
@@ -887,6 +888,19 @@ namespace PME.ActionManager.ActionHandlers.WuaInstallerActionHandler
                 ActionsWithMetadata = actionsWithMetadata,
                 OomExceptionOccured = result.OomExceptionOccured || exceptionAction.OomExceptionOccured,
             };
+        }
+
+        /// <summary>
+        /// The result of a run that installed nothing for lack of memory: each of its actions that
+        /// has no error yet gets one, so none of them is reported as installed.
+        /// </summary>
+        private WuaInstallResult OomResult()
+        {
+            foreach (var actionWithMetadata in ActionsWithMetadata.Where(a => string.IsNullOrEmpty(a.Action.Error)))
+            {
+                actionWithMetadata.Action.Error = "OutOfMemory during WUA installation, installation cancelled.";
+            }
+            return new WuaInstallResult { OomExceptionOccured = true, ActionsWithMetadata = ActionsWithMetadata };
         }
 
         private void Commit(IUpdateInstaller installer, UpdateCollection updates)
@@ -1013,13 +1027,8 @@ namespace PME.ActionManager.ActionHandlers.WuaInstallerActionHandler
 
         private void RestoreWsusGpo(int doNotConnectFlag)
         {
-            // Restoring reads the configuration again. If CanBypassWsusGpo has changed since the
-            // bypass, a changed policy value stays at 0.
-            if (!CanBypassWsusGpo())
-            {
-                return; // Bypass is disabled via PME config
-            }
-
+            // The flag alone decides, not the configuration read again now: a policy value this
+            // run changed is always put back.
             if (doNotConnectFlag == 1)
             {
                 var policyKey = new RegistryEntry(
