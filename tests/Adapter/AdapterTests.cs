@@ -4,6 +4,7 @@ using MspPlatform.Common.Utility;
 using MspPlatform.Contracts.Rpc;
 using MspPlatform.Logging;
 using PME.Contracts.ActionManager;
+using PME.Contracts.QueryManager;
 using PME.Core.ActionPersistanceProvider;
 using PME.Core.Logging;
 using Xunit;
@@ -13,12 +14,14 @@ namespace PME.Tests.Adapter
     [Collection("ProcessState")]
     public class AdapterTests
     {
-        private static JsonRpc20Response Adapt(params string[] parameters)
+        private static JsonRpc20Response Adapt(params string[] parameters) =>
+            Adapt("Pme.Install", new StartActionsResult { Actions = new List<Action> { new Action { Guid = "g1", ActionType = ActionType.Installation } } }, parameters);
+
+        private static JsonRpc20Response Adapt(string method, object result, params string[] parameters)
         {
             var logger = new MspLogT<MspLogTypePmeAdapter>();
             var adapter = new PME.Adapter.Adapter(logger, new ActionPersistenceProvider(logger), new FileIoUtility(logger), null);
-            var result = new StartActionsResult { Actions = new List<Action> { new Action { Guid = "g1", ActionType = ActionType.Installation } } };
-            return adapter.AdaptResponse(new JsonRpc20Request("Pme.Install", parameters), new JsonRpc20Response("7", result));
+            return adapter.AdaptResponse(new JsonRpc20Request(method, parameters), new JsonRpc20Response("7", result));
         }
 
         private static string FileName(JsonRpc20Response response) =>
@@ -43,6 +46,19 @@ namespace PME.Tests.Adapter
                 File.Delete(FileName(nCentral));
                 Assert.IsType<StartActionsResult>(refused.Result);
             }
+        }
+
+        [Fact]
+        public void NCentralAdapter_TakesAScanRowWithoutDataProviderTypeAsNotThirdParty()
+        {
+            var row = new MetadataRow { Fields = new Dictionary<string, object> { ["Guid"] = "g1", ["Title"] = "Update" } };
+
+            var scan = Adapt("Pme.StartScan", new StartScanResult { Data = new List<MetadataRow> { row } }, "ClientAdapter=NCentralAdapter");
+
+            var file = FileName(scan);
+            var patches = File.ReadAllText(file);
+            File.Delete(file);
+            Assert.Contains("<IsThirdParty>false</IsThirdParty>", patches);
         }
     }
 }

@@ -368,7 +368,7 @@ namespace PME.Adapter
 
         private bool GetIsThirdParty(MetadataRow metadataRow)
         {
-            return (metadataRow.Fields[MetadataRowFieldName.DataProviderType] as string) == nameof(PatchDataProviderFlags.ThirdParty);
+            return GetDataProviderType(metadataRow) == nameof(PatchDataProviderFlags.ThirdParty);
         }
 
         private bool GetIsLanguagePack(MetadataRow metadataRow)

@@ -60,9 +60,8 @@ namespace PME.Adapter.Model.Rmm.StartAction
                 }
 
                 var node = value[0];
-                // A CDATA section derives from XmlText, so both plain text and CDATA input pass
-                // this check.
-                var textNode = node as XmlText;
+                // Text and CDATA sections are both character data, so both pass this check.
+                var textNode = node as XmlCharacterData;
                 if (textNode == null)
                 {
                     throw new InvalidOperationException(
