@@ -63,15 +63,15 @@ namespace PME.Adapter
             {
                 // Reads the raw value again by key; it is the same string as clientAdapterType and
                 // is passed whole to Type.GetType.
-                var clientAdapterTypeKey = requestParams[Constants.ClientAdapterTypeKey];
-                var type = Type.GetType(clientAdapterTypeKey);
+                var clientAdapterTypeName = requestParams[Constants.ClientAdapterTypeKey];
+                var type = Type.GetType(clientAdapterTypeName);
                 _logger.Debug($"Adapter.AdaptResponse => type: {type}");
 
                 // An unresolved type and an assembly failing the company trust check are treated
                 // alike: null is returned and AdaptResponse passes the response through unchanged.
                 if (type == null || !_fileIoUtility.VerifyCompanyTrust(type.Assembly.Location))
                 {
-                    _logger.Error($"The assembly containing type \"{clientAdapterTypeKey}\" doesn't have valid digital signature!");
+                    _logger.Error($"The assembly containing type \"{clientAdapterTypeName}\" doesn't have valid digital signature!");
                     return null;
                 }
 
@@ -79,7 +79,7 @@ namespace PME.Adapter
                 // The NCentral adapter needs the troubleshooter as well, so its constructor takes
                 // two arguments; every other type must expose a constructor taking only the
                 // logger.
-                if (clientAdapterTypeKey.StartsWith("PME.Adapter.NCentralAdapter,", StringComparison.InvariantCultureIgnoreCase))
+                if (clientAdapterTypeName.StartsWith("PME.Adapter.NCentralAdapter,", StringComparison.InvariantCultureIgnoreCase))
                 {
                     adapter = (IAdapter)Activator.CreateInstance(type, _logger, _pmeTroubleshooter);
                 }

@@ -48,7 +48,7 @@ namespace PME.Adapter
 		{
 			var fields = dataRow.Fields;
 
-			var enr = new PerunPatchMetadata
+			var patch = new PerunPatchMetadata
 			{
 				Id = fields[MetadataRowFieldName.Guid] as string,
 				Title = GetFieldValue(dataRow, MetadataRowFieldName.Title, default(string)),
@@ -60,12 +60,12 @@ namespace PME.Adapter
 			Guid guid;
 			// ClassificationMetadata is filled only when the category text parses as a Guid and is
 			// a known Windows update category; otherwise it stays unset.
-			if (Guid.TryParse(enr.Classification, out guid))
+			if (Guid.TryParse(patch.Classification, out guid))
 			{
 				var updateCategory = WindowsUpdateCategory.GetByGuid(guid);
 				if (updateCategory != null)
 				{
-					enr.ClassificationMetadata = new PerunClassificationMetadata
+					patch.ClassificationMetadata = new PerunClassificationMetadata
 					{
 						Id = updateCategory.Guid.ToString(),
 						Title = updateCategory.DisplayName
@@ -73,46 +73,46 @@ namespace PME.Adapter
 				}
 			}
 
-			enr.Severity = GetSeverity(dataRow);
-			enr.IsUninstallable = GetFieldValue(dataRow, MetadataRowFieldName.IsUninstallable, defaultValue: true);
-			enr.UninstallationNotes = GetFieldValue(dataRow, "UninstallationNotes", default(string));
-			enr.Superseded = GetFieldValue(dataRow, "IsSuperseded", defaultValue: false);
-			enr.RestartBehavior = GetRestartBehaviour(dataRow);
-			enr.ProductsMetadata = GetProductsFromMetadataRow(dataRow);
+			patch.Severity = GetSeverity(dataRow);
+			patch.IsUninstallable = GetFieldValue(dataRow, MetadataRowFieldName.IsUninstallable, defaultValue: true);
+			patch.UninstallationNotes = GetFieldValue(dataRow, "UninstallationNotes", default(string));
+			patch.Superseded = GetFieldValue(dataRow, "IsSuperseded", defaultValue: false);
+			patch.RestartBehavior = GetRestartBehaviour(dataRow);
+			patch.ProductsMetadata = GetProductsFromMetadataRow(dataRow);
 			// Only the first product's Id goes into Products; with an empty ProductsMetadata the
 			// list is empty rather than null.
-			enr.Products = !enr.ProductsMetadata.Any() ? new List<string>() : new List<string>() { enr.ProductsMetadata.First().Id };
+			patch.Products = !patch.ProductsMetadata.Any() ? new List<string>() : new List<string>() { patch.ProductsMetadata.First().Id };
 
 			// PublishedDate is set only when ReleaseDate is present and is a DateTime, so the
 			// DateTime.MinValue fallback below is never used here. Otherwise the patch is logged
 			// and keeps its default date.
 			if (!fields.ContainsKey("ReleaseDate") || !(fields["ReleaseDate"] is DateTime))
 			{
-				_logger.Warn($"Missing field 'ReleaseDate' for patch [{enr.Id}] {enr.Kb} {enr.Title}.");
+				_logger.Warn($"Missing field 'ReleaseDate' for patch [{patch.Id}] {patch.Kb} {patch.Title}.");
 			}
 			else
 			{
 				var releaseDate = GetFieldValue(dataRow, "ReleaseDate", DateTime.MinValue);
 				// SpecifyKind relabels the value as UTC without converting it, so the clock time
 				// is kept as given.
-				enr.PublishedDate = DateTime.SpecifyKind(releaseDate, DateTimeKind.Utc);
+				patch.PublishedDate = DateTime.SpecifyKind(releaseDate, DateTimeKind.Utc);
 			}
 
-			enr.MayRequestUserInput = GetFieldValue(dataRow, "MayRequestUserInput", false);
-			enr.MustBeInstalledExclusively = GetExclusiveInstall(dataRow);
-			enr.SupersededUpdateIds = GetFieldValue(dataRow, "SupersededUpdateIDs", new List<string>());
-			enr.SecurityBulletinId = GetFieldValue(dataRow, MetadataRowFieldName.BulletinId, string.Empty);
-			enr.Description = GetFieldValue(dataRow, "Description", string.Empty);
-			enr.Revision = GetFieldValue(dataRow, "Revision", string.Empty);
-			enr.UninstallationBehavior = GetUninstallationRestartBehaviour(dataRow);
-			enr.Eula = GetFieldValue(dataRow, "Eula", string.Empty);
+			patch.MayRequestUserInput = GetFieldValue(dataRow, "MayRequestUserInput", false);
+			patch.MustBeInstalledExclusively = GetExclusiveInstall(dataRow);
+			patch.SupersededUpdateIds = GetFieldValue(dataRow, "SupersededUpdateIDs", new List<string>());
+			patch.SecurityBulletinId = GetFieldValue(dataRow, MetadataRowFieldName.BulletinId, string.Empty);
+			patch.Description = GetFieldValue(dataRow, "Description", string.Empty);
+			patch.Revision = GetFieldValue(dataRow, "Revision", string.Empty);
+			patch.UninstallationBehavior = GetUninstallationRestartBehaviour(dataRow);
+			patch.Eula = GetFieldValue(dataRow, "Eula", string.Empty);
 			var hasher = new Hasher(_logger);
 			// PublishedDate, ClassificationMetadata and ProductsMetadata are left out of the hash,
 			// so a change to only those fields gives the same ContentHash and is not seen as a
 			// content change.
-			enr.ContentHash = hasher.ComputeHash(enr, new[] { "contentHash", "ClassificationMetadata", "ProductsMetadata", "PublishedDate" });
+			patch.ContentHash = hasher.ComputeHash(patch, new[] { "contentHash", "ClassificationMetadata", "ProductsMetadata", "PublishedDate" });
 
-			return enr;
+			return patch;
 		}
 
 		/// <summary>
@@ -250,9 +250,9 @@ namespace PME.Adapter
 				return Enumerable.Empty<PerunProductMetadata>();
 			}
 			var products = new List<PerunProductMetadata>();
-			foreach (var caseProduct in productMetadataList)
+			foreach (var productMetadata in productMetadataList)
 			{
-				products.Add(GetPerunProductMetadata(caseProduct));
+				products.Add(GetPerunProductMetadata(productMetadata));
 			}
 			return products;
 		}

@@ -118,11 +118,11 @@ namespace PME.Adapter
                 generalStatus.Messages.Add(response.Error.Data.ToString());
             }
 
-            var p = request.GetParams();
+            var requestParams = request.GetParams();
 
-            if (p.ContainsKey("guid"))
+            if (requestParams.ContainsKey("guid"))
             {
-                foreach (var guid in p["guid"].Split(','))
+                foreach (var guid in requestParams["guid"].Split(','))
                 {
                     generalStatus.Patches.Add(new Patch
                     {
@@ -748,10 +748,10 @@ namespace PME.Adapter
             _logger.Debug("Enter >>> PME.Adapter.RmmAdapter.GetOutputFileNameFromParams()");
 
             var outputFileName = string.Empty;
-            var p = request.GetParams();
-            if (p.ContainsKey("outputFileName"))
+            var requestParams = request.GetParams();
+            if (requestParams.ContainsKey("outputFileName"))
             {
-                outputFileName = p["outputFileName"];
+                outputFileName = requestParams["outputFileName"];
 
                 // Checks if the name is absolute or relative
                 if (!string.IsNullOrEmpty(outputFileName) && !Regex.Match(outputFileName, @"^\w\:\\").Success)
