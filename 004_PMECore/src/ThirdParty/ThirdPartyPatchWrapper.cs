@@ -27,7 +27,7 @@ namespace PME.Core.ThirdParty
         private static readonly object _lock = new object();
         public static readonly string ThirdPartyPatchGUID = "cd51356a-205e-4825-853c-4b3f4fb2284c";
         private readonly string SessionId;
-        private new readonly string ExePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Constants.ThirdPartyPatchDir);
+        private readonly string ExePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Constants.ThirdPartyPatchDir);
         private readonly string ApplicationDataDir = Path.Combine(Constants.PmeDataLocation, Constants.ThirdPartyPatchDir);
         private const string ExeFileName = "ThirdPartyPatch.exe";
         private const string InstalledPatchesXml = "installed_patches.xml";
