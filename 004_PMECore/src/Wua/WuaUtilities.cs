@@ -34,7 +34,7 @@ namespace PME.Core.Wua
             {
                 // No fallback to the preferred list here. If this service is missing, the searcher
                 // keeps its current service and the method returns.
-                var service = FindService(services, "3da21691-e39d-4da6-8a4b-b43877bcb1b7", logger);
+                var service = FindService(services, UpdateServiceId.Wsus, logger);
                 if (service == null)
                 {
                     logger.Error($"{ClassName}.SetPreferredUpdateService => [OnlyUseWsus is set] Missing configuration of WSUS. Check appropriate GPO settings: 'Microsoft update service location'");
@@ -119,7 +119,7 @@ namespace PME.Core.Wua
             {
                 switch (service.ServiceID)
                 {
-                    case "9482f4b4-e343-43b6-b170-9a65bc822c77":
+                    case UpdateServiceId.Windows:
                         searcher.ServiceID = service.ServiceID;
                         // For this id the ServerSelection depends on whether the service reports a
                         // URL: ssOthers when it has one, ssWindowsUpdate when it doesn't.
@@ -127,7 +127,7 @@ namespace PME.Core.Wua
                         retVal = true;
                         break;
 
-                    case "7971f918-a847-4430-9279-4a52d1efe18d":
+                    case UpdateServiceId.Microsoft:
                         // This id is accepted only when it has a ServiceUrl. Otherwise the caller
                         // moves on to the next preferred id.
                         if (service.ServiceUrl != null)
@@ -142,7 +142,7 @@ namespace PME.Core.Wua
                         }
                         break;
 
-                    case "3da21691-e39d-4da6-8a4b-b43877bcb1b7":
+                    case UpdateServiceId.Wsus:
                         // Check if we should use WSUS server
                         if (isUsingWsus)
                         {
