@@ -33,8 +33,7 @@ namespace PME.Core.PmeGlobalConfiguration
 				var metadataObj = JsonConvert.DeserializeObject<PmeGlobalConfiguration>(reader.ReadToEnd());
 
 				// return single object as a list to have consistent signature with AbstractRepositoryProvider.
-				var ret = new List<PmeGlobalConfiguration>{ metadataObj }; 
-				return ret;
+				return new List<PmeGlobalConfiguration>{ metadataObj };
 			}
 		}
 

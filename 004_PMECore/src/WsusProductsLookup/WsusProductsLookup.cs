@@ -148,7 +148,6 @@ namespace PME.Core.WsusProductsLookup
 
         public Guid? GetDeviceProductIdSpecific()
         {
-            Guid? retVal = null;
             var architecture = _osUtility.Is64BitWindows() ? WsusProduct.OSArchitecture.x64 : WsusProduct.OSArchitecture.x86;
             var osVersionString = _osUtility.GetOsVersion();
             if (!string.IsNullOrEmpty(osVersionString))
@@ -167,7 +166,7 @@ namespace PME.Core.WsusProductsLookup
 
                 return GetProductIdSpecific(osVersion, architecture, isServerPlatform, releaseId);
             }
-            return retVal;
+            return null;
         }
 
         #region ProductId <=> Name translation
