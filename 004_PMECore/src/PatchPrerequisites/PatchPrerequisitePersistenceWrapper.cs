@@ -114,27 +114,27 @@ namespace PME.Core.PatchPrerequisites
             }
 
             var persistenceObjects = persistenceProvider.ReadConfiguration();
-            PatchPrerequisitePersistenceObject persistedGuid = null;
+            PatchPrerequisitePersistenceObject matchingObject = null;
 
             foreach (var persistedObject in persistenceObjects.Objects)
             {
                 if (persistedObject.GUID == patchPrerequisite.GUID)
                 {
                     // Same Guid
-                    persistedGuid = persistedObject;
+                    matchingObject = persistedObject;
                     break;
                 }
             }
 
-            if (persistedGuid == null)
+            if (matchingObject == null)
             {
                 _logger.DebugFormat("PatchPrerequisitePersistenceWrapper: Previous installation was not found in persistence file. Guid: {0}, title: {1}", patchPrerequisite.GUID, patchPrerequisite.Title);
                 // No installation attempt was found
                 return false;
             }
 
-            var success = persistedGuid.Installed;
-            var attempts = persistedGuid.InstallAttempts;
+            var success = matchingObject.Installed;
+            var attempts = matchingObject.InstallAttempts;
 
             _logger.DebugFormat("PatchPrerequisitePersistenceWrapper: Previous installation found in persistence file. Guid: {0}, title: {1}, attempts: {2}, success: {3}", patchPrerequisite.GUID, patchPrerequisite.Title, attempts, success);
 

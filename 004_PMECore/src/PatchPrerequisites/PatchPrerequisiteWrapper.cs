@@ -137,13 +137,13 @@ namespace PME.Core.PatchPrerequisites
         private IEnumerable<PatchPrerequisite> GetPatchPrerequisites()
         {
             var metadata = _patchPrerequisiteMetadataRepositoryProvider.GetData();
-            var matchingDateMetadata = FindMatchingVersions(metadata).ToList();
+            var matchingMetadata = FindMatchingVersions(metadata).ToList();
 
-            _logger.Debug(string.Format("GetPatchPrerequisites => {0} records found in metadata, {1} records remained after filtering.", metadata?.Count(), matchingDateMetadata?.Count));
+            _logger.Debug(string.Format("GetPatchPrerequisites => {0} records found in metadata, {1} records remained after filtering.", metadata?.Count(), matchingMetadata?.Count));
 
             var persistenceObjects = _patchPrerequisitePersistence.GetPersistenceObjects();
 
-            foreach (var patch in matchingDateMetadata)
+            foreach (var patch in matchingMetadata)
             {
                 // Only the first persistence record per GUID is used; metadata entries with no
                 // record keep their default IsInstalled false and InstallAttempts 0.
@@ -155,7 +155,7 @@ namespace PME.Core.PatchPrerequisites
                 }
             }
 
-            return matchingDateMetadata;
+            return matchingMetadata;
         }
 
         /// <summary>
@@ -208,11 +208,11 @@ namespace PME.Core.PatchPrerequisites
                 return false;
             }
 
-            var actualAttemptCount = _patchPrerequisitePersistence.CheckPreviousInstallationAttempts(patchPrerequisite);
+            var installationRuledOut = _patchPrerequisitePersistence.CheckPreviousInstallationAttempts(patchPrerequisite);
 
             // The persistence check returns true when previous attempts rule out another try, so
             // the result is negated.
-            return !actualAttemptCount;
+            return !installationRuledOut;
         }
     }
 }
