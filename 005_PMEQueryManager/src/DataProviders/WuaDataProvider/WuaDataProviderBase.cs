@@ -16,7 +16,7 @@ namespace PME.QueryManager.DataProviders.WuaDataProvider
         protected readonly IMspLog _logger;
         protected readonly IWuaServiceWrapper _wuaServiceWrapper;
         protected readonly IPmeConfigProvider _pmeConfigProvider;
-        private const string FullClassName = "WuaDataProviderBase";
+        private const string ClassName = "WuaDataProviderBase";
 
         /// <summary>
         /// When force WUA detection. In this case the interactive WUA Agent is the only source of the Update History.
@@ -124,7 +124,7 @@ namespace PME.QueryManager.DataProviders.WuaDataProvider
                 _logger.Error("Error when getting patch history", ex);
             }
 
-            _logger.Debug($"Exit  <<< {FullClassName}.GetPatchHistory(), returns {dict.Count} items");
+            _logger.Debug($"Exit  <<< {ClassName}.GetPatchHistory(), returns {dict.Count} items");
             return dict;
         }
 

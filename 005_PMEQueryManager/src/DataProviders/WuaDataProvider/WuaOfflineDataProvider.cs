@@ -17,7 +17,7 @@ namespace PME.QueryManager.DataProviders.WuaDataProvider
     /// </summary>
     public class WuaOfflineDataProvider : WuaDataProviderBase, IDataProvider
     {
-        private const string FullClassName = "WuaOfflineDataProvider";
+        private const string ClassName = "WuaOfflineDataProvider";
         private readonly IRepositoryProvider<WuaOfflineMetadataRow> _wuaOfflineMetadataRepositoryProvider;
         private readonly IWuaOfflineEngine _wuaOfflineEngine;
         #region Configuration
@@ -69,7 +69,7 @@ namespace PME.QueryManager.DataProviders.WuaDataProvider
             if (context.DetectionMode != DetectionMode.Offline
                 && context.DetectionMode != DetectionMode.Online)
             {
-                _logger.Info($"{FullClassName}.GetResult => {Name} is not executed in {context.DetectionMode} detection mode");
+                _logger.Info($"{ClassName}.GetResult => {Name} is not executed in {context.DetectionMode} detection mode");
                 return new DataProviderResult();
             }
 
@@ -81,7 +81,7 @@ namespace PME.QueryManager.DataProviders.WuaDataProvider
                 CheckWuaServiceStatus();
                 IList<WuaMetadataRow> updates = GetDataInternal(context);
 
-                _logger.Debug($"Exit  <<< {FullClassName}.GetResult(), returns {updates?.Count} items");
+                _logger.Debug($"Exit  <<< {ClassName}.GetResult(), returns {updates?.Count} items");
 
                 //  Audit returned updates
                 WriteAudit(updates);
@@ -187,7 +187,7 @@ namespace PME.QueryManager.DataProviders.WuaDataProvider
             }
             catch (System.Exception ex)
             {
-                _logger.Error($"{FullClassName}.WriteAudit => Error. {ex}", ex);
+                _logger.Error($"{ClassName}.WriteAudit => Error. {ex}", ex);
                 _logger.Audit("Error, audit can be incomplete.");
             }
         }
