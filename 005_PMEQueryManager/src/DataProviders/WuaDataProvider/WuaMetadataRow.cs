@@ -182,9 +182,9 @@ namespace PME.QueryManager.DataProviders.WuaDataProvider
             switch (update.Type)
             {
                 case WUApiLib.UpdateType.utDriver:
-                    return GetIndexedFileFileInfoForDriver(update);
+                    return GetIndexedFileInfoForDriver(update);
                 case WUApiLib.UpdateType.utSoftware:
-                    return GetIndexedFileFileInfoForSoftware(update);
+                    return GetIndexedFileInfoForSoftware(update);
                 default:
                     return Enumerable.Empty<IndexedFileInfo>();
             }
@@ -256,7 +256,7 @@ namespace PME.QueryManager.DataProviders.WuaDataProvider
             }
         }
 
-        private static IEnumerable<IndexedFileInfo> GetIndexedFileFileInfoForDriver(WUApiLib.IUpdate update)
+        private static IEnumerable<IndexedFileInfo> GetIndexedFileInfoForDriver(WUApiLib.IUpdate update)
         {
             // GetFileInfos already dispatches by type; this guard only fires when called directly
             // with another type.
@@ -293,7 +293,7 @@ namespace PME.QueryManager.DataProviders.WuaDataProvider
 
             return result;
         }
-        private static IEnumerable<IndexedFileInfo> GetIndexedFileFileInfoForSoftware(WUApiLib.IUpdate update)
+        private static IEnumerable<IndexedFileInfo> GetIndexedFileInfoForSoftware(WUApiLib.IUpdate update)
         {
             if (update.Type != WUApiLib.UpdateType.utSoftware)
             {
