@@ -312,23 +312,23 @@ namespace PME.QueryManager.DataProviders.RegistryDataProvider
 
             try
             {
-                string installTimeS = _registryUtility.ReadRegKey64Numeric(RegistryHiveId.LocalMachine64
+                string installTimeHighS = _registryUtility.ReadRegKey64Numeric(RegistryHiveId.LocalMachine64
                     , path, "InstallTimeHigh");
 
                 string installTimeLowS = _registryUtility.ReadRegKey64Numeric(RegistryHiveId.LocalMachine64
                     , path, "InstallTimeLow");
 
                 // Both halves are required; a missing half leaves InstalledOn null.
-                if (!string.IsNullOrEmpty(installTimeS) && !string.IsNullOrEmpty(installTimeLowS))
+                if (!string.IsNullOrEmpty(installTimeHighS) && !string.IsNullOrEmpty(installTimeLowS))
                 {
-                    long installTimeHigh = Convert.ToInt64(installTimeS);
+                    long installTimeHigh = Convert.ToInt64(installTimeHighS);
                     long installTimeLow = Convert.ToInt64(installTimeLowS);
 
                     // The two 32-bit halves form one FILETIME, high * 2^32 + low. Example: high 1
                     // and low 5 give 4294967301 ticks of 100 ns since 1601 UTC.
-                    DateTime? installTimeHighLocal =
+                    DateTime? installTimeLocal =
                         DateTime.FromFileTimeUtc(installTimeHigh * 4294967296L + installTimeLow).ToLocalTime();
-                    SetNotEmptyInstalledOn(result, installTimeHighLocal);
+                    SetNotEmptyInstalledOn(result, installTimeLocal);
                 }
             }
             catch (System.Exception ex)
@@ -797,18 +797,18 @@ namespace PME.QueryManager.DataProviders.RegistryDataProvider
             {
                 if (spKb)
                 {
-                    bool kbi = string.Equals(iur.KbWithPrefix, record.KbWithPrefix, StringComparison.OrdinalIgnoreCase);
-                    bool sni = string.Equals(iur.Name, record.Name, StringComparison.OrdinalIgnoreCase);
-                    if (kbi && sni)
+                    bool sameKb = string.Equals(iur.KbWithPrefix, record.KbWithPrefix, StringComparison.OrdinalIgnoreCase);
+                    bool sameName = string.Equals(iur.Name, record.Name, StringComparison.OrdinalIgnoreCase);
+                    if (sameKb && sameName)
                     {
                         return true;
                     }
                 }
                 else
                 {
-                    bool kbi = string.Equals(iur.KbWithPrefix, record.KbWithPrefix, StringComparison.OrdinalIgnoreCase);
+                    bool sameKb = string.Equals(iur.KbWithPrefix, record.KbWithPrefix, StringComparison.OrdinalIgnoreCase);
 
-                    if (kbi)
+                    if (sameKb)
                     {
                         return true;
                     }
