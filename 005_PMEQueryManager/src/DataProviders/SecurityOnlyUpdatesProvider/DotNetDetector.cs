@@ -179,13 +179,13 @@ namespace PME.QueryManager.DataProviders.SecurityOnlyUpdatesProvider
             }
             // CommonName is major.minor, or major.minor.SP when SP is nonzero, so "3.5.1" in a
             // title matches v3.5 with SP 1.
-            var bool1 = installedDotNetVersions.Where(x => titleVersions.Contains(x.CommonName)).ToList().Any();
+            var matchesCommonName = installedDotNetVersions.Where(x => titleVersions.Contains(x.CommonName)).ToList().Any();
             // The key name check lets a title version match the raw key name, for example "4.0"
             // against key "v4.0".
-            var bool2 = installedDotNetVersions.Where(x => titleVersions.Contains(x.KeyName.StartsWith("v")
+            var matchesKeyName = installedDotNetVersions.Where(x => titleVersions.Contains(x.KeyName.StartsWith("v")
                                                                                         ? x.KeyName.Substring(1)
                                                                                         : x.KeyName)).ToList().Any();
-            return bool1 || bool2;
+            return matchesCommonName || matchesKeyName;
         }
 
 

@@ -36,10 +36,10 @@ namespace PME.QueryManager.DataProviders.SecurityOnlyUpdatesProvider
             {
                 Version version;
                 // int.Parse throws if SP is not numeric; an empty SP counts as 0.
-                var v = !string.IsNullOrEmpty(Sp) ? int.Parse(Sp) : 0;
+                var spNumber = !string.IsNullOrEmpty(Sp) ? int.Parse(Sp) : 0;
                 // SP 0 is dropped, so version 3.5.30729 with SP 1 gives "3.5.1", and with SP 0
                 // gives "3.5".
-                version = v != 0 ? new Version(Version.Major, Version.Minor, v) : new Version(Version.Major, Version.Minor);
+                version = spNumber != 0 ? new Version(Version.Major, Version.Minor, spNumber) : new Version(Version.Major, Version.Minor);
                 CommonName = version.ToString();
             } else if (!string.IsNullOrEmpty(KeyName))
             {

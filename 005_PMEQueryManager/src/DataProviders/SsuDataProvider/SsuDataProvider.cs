@@ -131,11 +131,11 @@ namespace PME.QueryManager.DataProviders.SsuDataProvider
             try
             {
                 // should never happen, but use extra caution when SSU is already installed
-                var cnt = ssuMetadata.Count(cp => !_installationInfoProvider.CanInstall(cp.Guid));
+                var cnt = ssuMetadata.Count(ssu => !_installationInfoProvider.CanInstall(ssu.Guid));
                 if (cnt > 0)
                 {
                     _logger.Debug($"{ClassName}.MarkInstalledSsus => detected {cnt} installed SSU, removing from set");
-                    ssuMetadata.RemoveAll(cq => !_installationInfoProvider.CanInstall(cq.Guid));
+                    ssuMetadata.RemoveAll(ssu => !_installationInfoProvider.CanInstall(ssu.Guid));
                 }
 
                 // WMI detection
@@ -274,9 +274,9 @@ namespace PME.QueryManager.DataProviders.SsuDataProvider
                     var osReleaseId = _osUtility.GetWindows10ReleaseId(_logger);
                     _logger.Debug($"SsuDataProvider.DetectApplicableSsus => Win10+ system, additional search by ReleaseId ({osReleaseId})");
 
-                    var releaseIdMatch1 = new Regex(WindowsReleaseId.BuildRegexPattern(@"\sVersion\s(?<releaseId>RELEASE_ID_PATTERN)\sfor\s", "RELEASE_ID_PATTERN"),
+                    var releaseIdVersionRegex = new Regex(WindowsReleaseId.BuildRegexPattern(@"\sVersion\s(?<releaseId>RELEASE_ID_PATTERN)\sfor\s", "RELEASE_ID_PATTERN"),
                         RegexOptions.IgnoreCase | RegexOptions.Compiled);
-                    var releaseIdMatch2 = new Regex(WindowsReleaseId.BuildRegexPattern(@"\s\((?<releaseId>RELEASE_ID_PATTERN)\)\s", "RELEASE_ID_PATTERN"),
+                    var releaseIdInParenthesesRegex = new Regex(WindowsReleaseId.BuildRegexPattern(@"\s\((?<releaseId>RELEASE_ID_PATTERN)\)\s", "RELEASE_ID_PATTERN"),
                         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
                     var retList = new List<PatchMetadata>();
@@ -285,10 +285,10 @@ namespace PME.QueryManager.DataProviders.SsuDataProvider
                     {
                         var releaseIdMatches = true;
                         
-                        var matchResult = releaseIdMatch1.Match(ssu.Title);
+                        var matchResult = releaseIdVersionRegex.Match(ssu.Title);
                         if (!matchResult.Success)
                         {
-                            matchResult = releaseIdMatch2.Match(ssu.Title);
+                            matchResult = releaseIdInParenthesesRegex.Match(ssu.Title);
                         }
 
                         if (matchResult.Success)
@@ -334,7 +334,7 @@ namespace PME.QueryManager.DataProviders.SsuDataProvider
 
         private List<string> GetInstalledKbs()
         {
-            var retSet = new List<string>();
+            var installedKbs = new List<string>();
 
             try
             {
@@ -344,7 +344,7 @@ namespace PME.QueryManager.DataProviders.SsuDataProvider
                 var ssus = searcher.Search();
                 foreach (var ssu in ssus)
                 {
-                    retSet.Add(ssu.Kb);
+                    installedKbs.Add(ssu.Kb);
                 }
             }
             catch (Exception ex)
@@ -352,7 +352,7 @@ namespace PME.QueryManager.DataProviders.SsuDataProvider
                 _logger.Error("SsuDataProvider.GetInstalledKbs => error when getting data from WMI, returning empty collection. " + ex);
             }
 
-            return retSet;
+            return installedKbs;
         }
 
         private void EnsureDownloadDirectoryExists(PatchMetadata metadata)
