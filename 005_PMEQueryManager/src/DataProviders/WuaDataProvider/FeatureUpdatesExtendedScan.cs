@@ -277,11 +277,11 @@ namespace PME.QueryManager.DataProviders.WuaDataProvider
                 // The "as" cast yields null if Data is not a row sequence; the foreach then
                 // throws, and the catch below turns that into a null result.
                 var updates = scanResult.Data as IEnumerable<WuaMetadataRow>;
-                foreach (WuaMetadataRow wumr in updates)
+                foreach (WuaMetadataRow row in updates)
                 {
-                    if (_featureUpdatesPatternRepositoryProvider.IsFeatureUpdate(wumr.UpdateCategoryGuid.ToString(), wumr.Title))
+                    if (_featureUpdatesPatternRepositoryProvider.IsFeatureUpdate(row.UpdateCategoryGuid.ToString(), row.Title))
                     {
-                        return wumr;
+                        return row;
                     }
                 }
             }

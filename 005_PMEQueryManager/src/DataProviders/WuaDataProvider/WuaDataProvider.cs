@@ -544,8 +544,8 @@ namespace PME.QueryManager.DataProviders.WuaDataProvider
                     // A single update that fails to convert becomes a warning and does not abort
                     // the scan.
                     _logger.Error($"Conversion to WuaMetadataRow failed for patch: {updateId}", ex);
-                    var ee = new Pme001WuaErrorWhenReadingIUpdateException(updateId, ex);
-                    result.Warnings.Add($"[{ee.PmeCode}] {ee.Message}");
+                    var readException = new Pme001WuaErrorWhenReadingIUpdateException(updateId, ex);
+                    result.Warnings.Add($"[{readException.PmeCode}] {readException.Message}");
                 }
             }
 
@@ -624,8 +624,8 @@ namespace PME.QueryManager.DataProviders.WuaDataProvider
                 catch (Exception ex)
                 {
                     _logger.Error($"{FullClassName}.ProcessResultFromExtProcessFailSafe => failed for patch {updateId}, index: {index}", ex);
-                    var ee = new Pme001WuaErrorWhenReadingIUpdateException(updateId, ex);
-                    result.Warnings.Add($"[{ee.PmeCode}] {ee.Message}");
+                    var readException = new Pme001WuaErrorWhenReadingIUpdateException(updateId, ex);
+                    result.Warnings.Add($"[{readException.PmeCode}] {readException.Message}");
                 }
             }
 
@@ -841,9 +841,9 @@ namespace PME.QueryManager.DataProviders.WuaDataProvider
                 try
                 {
                     var warning = searchResult.Warnings[i];
-                    var ee = new Pme008WuaWarning(warning);
+                    var wuaWarning = new Pme008WuaWarning(warning);
 
-                    var warningStr = $"[{ee.PmeCode}] {ee.Message}";
+                    var warningStr = $"[{wuaWarning.PmeCode}] {wuaWarning.Message}";
                     warnings.Add(warningStr);
                     _logger.Warn($"GetWarnings => warning from WUA: " + warningStr);
 

@@ -53,12 +53,12 @@ namespace PME.QueryManager.DataProviders.WuaDataProvider
         {
             _logger.Debug("Enter >>> WuaDataProviderBase.GetPatchHistory()");
 
-            Dictionary<string, List<UpdateHistoryRecord>> dict = new Dictionary<string, List<UpdateHistoryRecord>>();
+            Dictionary<string, List<UpdateHistoryRecord>> patchHistory = new Dictionary<string, List<UpdateHistoryRecord>>();
 
             if (IgnoreHistory)
             {
                 _logger.Info("Patch history is ignored.");
-                return dict;
+                return patchHistory;
             }
 
             try
@@ -71,24 +71,24 @@ namespace PME.QueryManager.DataProviders.WuaDataProvider
                 // A zero or negative count returns the empty map without calling QueryHistory.
                 if (totalHistoryCount <= 0)
                 {
-                    return dict;
+                    return patchHistory;
                 }
 
                 _logger.Info("Calling WUApiLib.IUpdateSearcher.QueryHistory()");
                 // Starts at index 0 and asks for every entry in one call.
-                WUApiLib.IUpdateHistoryEntryCollection com_history = searcher.QueryHistory(0, totalHistoryCount);
+                WUApiLib.IUpdateHistoryEntryCollection historyEntries = searcher.QueryHistory(0, totalHistoryCount);
 
-                _logger.Info($"WUApiLib.IUpdateSearcher.QueryHistory returned {com_history?.Count} items");
+                _logger.Info($"WUApiLib.IUpdateSearcher.QueryHistory returned {historyEntries?.Count} items");
 
                 int skippedCount = 0;
 
-                if (com_history != null)
+                if (historyEntries != null)
                 {
-                    foreach (WUApiLib.IUpdateHistoryEntry current_history in com_history)
+                    foreach (WUApiLib.IUpdateHistoryEntry historyEntry in historyEntries)
                     {
                         // Entries with missing or unreadable fields are counted and dropped, not
                         // allowed to throw out of the loop.
-                        if (!ValidateHistoryRecord(current_history))
+                        if (!ValidateHistoryRecord(historyEntry))
                         {
                             skippedCount++;
                             //Not logging for every record - too much.
@@ -96,20 +96,20 @@ namespace PME.QueryManager.DataProviders.WuaDataProvider
                         }
                         UpdateHistoryRecord record = new UpdateHistoryRecord
                         {
-                            DateUtc = current_history.Date,
-                            ResultCode = current_history.ResultCode
+                            DateUtc = historyEntry.Date,
+                            ResultCode = historyEntry.ResultCode
                         };
                         
                         // One update can appear many times, once for each install attempt, so
                         // records are appended to a list per ID.
-                        if (dict.ContainsKey(current_history.UpdateIdentity.UpdateID))
+                        if (patchHistory.ContainsKey(historyEntry.UpdateIdentity.UpdateID))
                         {
-                            dict[current_history.UpdateIdentity.UpdateID].Add(record);
+                            patchHistory[historyEntry.UpdateIdentity.UpdateID].Add(record);
                         }
                         else
                         {
                             List<UpdateHistoryRecord> recordList = new List<UpdateHistoryRecord> { record };
-                            dict.Add(current_history.UpdateIdentity.UpdateID, recordList);
+                            patchHistory.Add(historyEntry.UpdateIdentity.UpdateID, recordList);
                         }
                     }
                 }
@@ -124,8 +124,8 @@ namespace PME.QueryManager.DataProviders.WuaDataProvider
                 _logger.Error("Error when getting patch history", ex);
             }
 
-            _logger.Debug($"Exit  <<< {ClassName}.GetPatchHistory(), returns {dict.Count} items");
-            return dict;
+            _logger.Debug($"Exit  <<< {ClassName}.GetPatchHistory(), returns {patchHistory.Count} items");
+            return patchHistory;
         }
 
         /// <summary>
