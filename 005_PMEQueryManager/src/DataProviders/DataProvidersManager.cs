@@ -195,12 +195,11 @@ namespace PME.QueryManager.DataProviders
         {
             // Equals(false) matches only a boxed bool; a null value under the key would throw
             // here, inside the catch block.
-            var errorHasToBeSuppressed =
+            return
                 parameters != null &&
                 dataProvider is PME.QueryManager.DataProviders.ThirdPartyDataProvider.ThirdPartyDataProvider &&
                 parameters.ContainsKey("IsThirdPartyPatchingEnabled") &&
                 parameters["IsThirdPartyPatchingEnabled"].Equals(false);
-            return errorHasToBeSuppressed;
         }
 
         /// <summary>

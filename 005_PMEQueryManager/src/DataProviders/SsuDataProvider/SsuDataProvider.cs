@@ -236,9 +236,7 @@ namespace PME.QueryManager.DataProviders.SsuDataProvider
         {
             var dataPath = Constants.PmeDataLocation;
             var archivesDirectory = Constants.ArchivesDir;
-            var result = _fileSystem.Path.Combine(dataPath, archivesDirectory, metadata.Guid);
-
-            return result;
+            return _fileSystem.Path.Combine(dataPath, archivesDirectory, metadata.Guid);
         }
 
         private string ResolveLocalFile(PatchMetadata ssu)
@@ -320,10 +318,8 @@ namespace PME.QueryManager.DataProviders.SsuDataProvider
 
                 _logger.InfoFormat($"{ClassName}.GetApplicableMetadata => Found {strippedList.Count} applicable SSU(s).");
 
-                var dateOrderedStrippedList = strippedList.OrderBy(x => x.CreationDate)
+                return strippedList.OrderBy(x => x.CreationDate)
                     .ToList();
-
-                return dateOrderedStrippedList;
             }
             catch (Exception ex)
             {

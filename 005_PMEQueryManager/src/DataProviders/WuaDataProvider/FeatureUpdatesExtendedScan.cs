@@ -301,7 +301,7 @@ namespace PME.QueryManager.DataProviders.WuaDataProvider
         {
             // OomFailSafe, superseded updates and file URLs are turned off, and Nested is set, for
             // this inner scan only.
-            var provider = new WuaDataProvider("FeatureUpdateExtendedScan", _logger, _extProcess, _wuaServiceWrapper, _oomTroublemakerPatternProvider, _registryUtility, _pmeConfigProvider, _featureUpdatesPatternRepositoryProvider, _osUtility)
+            return new WuaDataProvider("FeatureUpdateExtendedScan", _logger, _extProcess, _wuaServiceWrapper, _oomTroublemakerPatternProvider, _registryUtility, _pmeConfigProvider, _featureUpdatesPatternRepositoryProvider, _osUtility)
             {
                 SearchCriteria = SearchCriteria,
                 OomFailSafe = false,
@@ -316,7 +316,6 @@ namespace PME.QueryManager.DataProviders.WuaDataProvider
                 WithoutFileUrls = true,
                 Nested = true
             };
-            return provider;
         }
 
         /// <summary>
