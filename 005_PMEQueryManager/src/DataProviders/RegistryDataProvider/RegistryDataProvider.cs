@@ -394,20 +394,20 @@ namespace PME.QueryManager.DataProviders.RegistryDataProvider
 
             var result = new List<RegistryMetadataRow>();
 
-            var subKeys = _registryUtility.GetSubKeyNames(RegistryHiveId.LocalMachine64
+            var users = _registryUtility.GetSubKeyNames(RegistryHiveId.LocalMachine64
                 , @"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData");
-            foreach (string subKey in subKeys)
+            foreach (string user in users)
             {
 
                 string productsLoc =
-                    $@"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData\{subKey}\Products";
+                    $@"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData\{user}\Products";
 
-                var subsubKeys = _registryUtility.GetSubKeyNames(RegistryHiveId.LocalMachine64
+                var products = _registryUtility.GetSubKeyNames(RegistryHiveId.LocalMachine64
                     , productsLoc);
-                foreach (string subsubKey in subsubKeys)
+                foreach (string product in products)
                 {
 
-                    string patchesLoc = productsLoc + @"\" + subsubKey + @"\Patches";
+                    string patchesLoc = productsLoc + @"\" + product + @"\Patches";
 
                     var patches = _registryUtility.GetSubKeyNames(RegistryHiveId.LocalMachine64
                         , patchesLoc);
