@@ -312,23 +312,23 @@ namespace PME.QueryManager.DataProviders.RegistryDataProvider
 
             try
             {
-                string installTimeS = _registryUtility.ReadRegKey64Numeric(RegistryHiveId.LocalMachine64
+                string installTimeHighS = _registryUtility.ReadRegKey64Numeric(RegistryHiveId.LocalMachine64
                     , path, "InstallTimeHigh");
 
                 string installTimeLowS = _registryUtility.ReadRegKey64Numeric(RegistryHiveId.LocalMachine64
                     , path, "InstallTimeLow");
 
                 // Both halves are required; a missing half leaves InstalledOn null.
-                if (!string.IsNullOrEmpty(installTimeS) && !string.IsNullOrEmpty(installTimeLowS))
+                if (!string.IsNullOrEmpty(installTimeHighS) && !string.IsNullOrEmpty(installTimeLowS))
                 {
-                    long installTimeHigh = Convert.ToInt64(installTimeS);
+                    long installTimeHigh = Convert.ToInt64(installTimeHighS);
                     long installTimeLow = Convert.ToInt64(installTimeLowS);
 
                     // The two 32-bit halves form one FILETIME, high * 2^32 + low. Example: high 1
                     // and low 5 give 4294967301 ticks of 100 ns since 1601 UTC.
-                    DateTime? installTimeHighLocal =
+                    DateTime? installTimeLocal =
                         DateTime.FromFileTimeUtc(installTimeHigh * 4294967296L + installTimeLow).ToLocalTime();
-                    SetNotEmptyInstalledOn(result, installTimeHighLocal);
+                    SetNotEmptyInstalledOn(result, installTimeLocal);
                 }
             }
             catch (System.Exception ex)
@@ -394,20 +394,20 @@ namespace PME.QueryManager.DataProviders.RegistryDataProvider
 
             var result = new List<RegistryMetadataRow>();
 
-            var subKeys = _registryUtility.GetSubKeyNames(RegistryHiveId.LocalMachine64
+            var users = _registryUtility.GetSubKeyNames(RegistryHiveId.LocalMachine64
                 , @"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData");
-            foreach (string subKey in subKeys)
+            foreach (string user in users)
             {
 
                 string productsLoc =
-                    $@"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData\{subKey}\Products";
+                    $@"SOFTWARE\Microsoft\Windows\CurrentVersion\Installer\UserData\{user}\Products";
 
-                var subsubKeys = _registryUtility.GetSubKeyNames(RegistryHiveId.LocalMachine64
+                var products = _registryUtility.GetSubKeyNames(RegistryHiveId.LocalMachine64
                     , productsLoc);
-                foreach (string subsubKey in subsubKeys)
+                foreach (string product in products)
                 {
 
-                    string patchesLoc = productsLoc + @"\" + subsubKey + @"\Patches";
+                    string patchesLoc = productsLoc + @"\" + product + @"\Patches";
 
                     var patches = _registryUtility.GetSubKeyNames(RegistryHiveId.LocalMachine64
                         , patchesLoc);
@@ -797,18 +797,18 @@ namespace PME.QueryManager.DataProviders.RegistryDataProvider
             {
                 if (spKb)
                 {
-                    bool kbi = string.Equals(iur.KbWithPrefix, record.KbWithPrefix, StringComparison.OrdinalIgnoreCase);
-                    bool sni = string.Equals(iur.Name, record.Name, StringComparison.OrdinalIgnoreCase);
-                    if (kbi && sni)
+                    bool sameKb = string.Equals(iur.KbWithPrefix, record.KbWithPrefix, StringComparison.OrdinalIgnoreCase);
+                    bool sameName = string.Equals(iur.Name, record.Name, StringComparison.OrdinalIgnoreCase);
+                    if (sameKb && sameName)
                     {
                         return true;
                     }
                 }
                 else
                 {
-                    bool kbi = string.Equals(iur.KbWithPrefix, record.KbWithPrefix, StringComparison.OrdinalIgnoreCase);
+                    bool sameKb = string.Equals(iur.KbWithPrefix, record.KbWithPrefix, StringComparison.OrdinalIgnoreCase);
 
-                    if (kbi)
+                    if (sameKb)
                     {
                         return true;
                     }

@@ -277,11 +277,11 @@ namespace PME.QueryManager.DataProviders.WuaDataProvider
                 // The "as" cast yields null if Data is not a row sequence; the foreach then
                 // throws, and the catch below turns that into a null result.
                 var updates = scanResult.Data as IEnumerable<WuaMetadataRow>;
-                foreach (WuaMetadataRow wumr in updates)
+                foreach (WuaMetadataRow row in updates)
                 {
-                    if (_featureUpdatesPatternRepositoryProvider.IsFeatureUpdate(wumr.UpdateCategoryGuid.ToString(), wumr.Title))
+                    if (_featureUpdatesPatternRepositoryProvider.IsFeatureUpdate(row.UpdateCategoryGuid.ToString(), row.Title))
                     {
-                        return wumr;
+                        return row;
                     }
                 }
             }
@@ -301,7 +301,7 @@ namespace PME.QueryManager.DataProviders.WuaDataProvider
         {
             // OomFailSafe, superseded updates and file URLs are turned off, and Nested is set, for
             // this inner scan only.
-            var provider = new WuaDataProvider("FeatureUpdateExtendedScan", _logger, _extProcess, _wuaServiceWrapper, _oomTroublemakerPatternProvider, _registryUtility, _pmeConfigProvider, _featureUpdatesPatternRepositoryProvider, _osUtility)
+            return new WuaDataProvider("FeatureUpdateExtendedScan", _logger, _extProcess, _wuaServiceWrapper, _oomTroublemakerPatternProvider, _registryUtility, _pmeConfigProvider, _featureUpdatesPatternRepositoryProvider, _osUtility)
             {
                 SearchCriteria = SearchCriteria,
                 OomFailSafe = false,
@@ -316,7 +316,6 @@ namespace PME.QueryManager.DataProviders.WuaDataProvider
                 WithoutFileUrls = true,
                 Nested = true
             };
-            return provider;
         }
 
         /// <summary>
