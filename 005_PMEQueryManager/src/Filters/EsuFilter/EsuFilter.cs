@@ -49,7 +49,7 @@ namespace PME.QueryManager.Filters.EsuFilter
         public EsuFilter(IWindsorContainer container)
         {
             // Resolve/Inject all dependencies 
-            _logger = (IMspLogT<MspLogTypePmeQueryManager>)container.Resolve<IMspLogT<MspLogTypePmeQueryManager>>();
+            _logger = container.Resolve<IMspLogT<MspLogTypePmeQueryManager>>();
 
             _className = this.GetType().Name;
 

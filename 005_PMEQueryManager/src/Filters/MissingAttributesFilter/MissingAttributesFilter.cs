@@ -29,7 +29,7 @@ namespace PME.QueryManager.Filters.MissingAttributesFilter
         public MissingAttributesFilter(IWindsorContainer container)
         {
             // Resolve/Inject all dependencies 
-            _logger = (IMspLogT<MspLogTypePmeQueryManager>)container.Resolve<IMspLogT<MspLogTypePmeQueryManager>>();
+            _logger = container.Resolve<IMspLogT<MspLogTypePmeQueryManager>>();
 
             _className = this.GetType().Name;
         }

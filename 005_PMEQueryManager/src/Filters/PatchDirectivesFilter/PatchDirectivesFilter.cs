@@ -36,11 +36,11 @@ namespace PME.QueryManager.Filters.PatchDirectivesFilter
             _className = this.GetType().Name;
 
             // Resolve/Inject all dependencies 
-            _logger = (IMspLogT<MspLogTypePmeQueryManager>)container.Resolve<IMspLogT<MspLogTypePmeQueryManager>>();
+            _logger = container.Resolve<IMspLogT<MspLogTypePmeQueryManager>>();
             _osUtility = container.Resolve<IOsUtility>();
             _wsusProductsLookup = container.Resolve<IWsusProductsLookup>();
             _filterPatchDirectiveProvider =
-                (IFilterPatchDirectiveProvider) container.Resolve<IFilterPatchDirectiveProvider>();
+                container.Resolve<IFilterPatchDirectiveProvider>();
         }
 
         /// <summary>

@@ -30,7 +30,7 @@ namespace PME.QueryManager.Filters.UpdatesByProviderNameFilter
         public UpdatesByProviderNameFilter(IWindsorContainer container)
         {
             // Resolve/Inject all dependencies 
-            _logger = (IMspLogT<MspLogTypePmeQueryManager>)container.Resolve<IMspLogT<MspLogTypePmeQueryManager>>();
+            _logger = container.Resolve<IMspLogT<MspLogTypePmeQueryManager>>();
 
             _className = this.GetType().Name;
         }
