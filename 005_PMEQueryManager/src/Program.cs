@@ -280,24 +280,24 @@ namespace PME.QueryManager
                 cachedItem.InstalledOn = (DateTime?)metadataRow.Fields[MetadataRowFieldName.InstalledOn];
             }
 
-            if (metadataRow.Fields.ContainsKey("Revision"))
+            if (metadataRow.Fields.ContainsKey(MetadataRowFieldName.Revision))
             {
-                cachedItem.Revision = (string)metadataRow.Fields["Revision"];
+                cachedItem.Revision = (string)metadataRow.Fields[MetadataRowFieldName.Revision];
             }
 
-            if (metadataRow.Fields.ContainsKey("SupersededUpdateIDs"))
+            if (metadataRow.Fields.ContainsKey(MetadataRowFieldName.SupersededUpdateIDs))
             {
-                cachedItem.SupersededUpdateIDs = (List<string>)metadataRow.Fields["SupersededUpdateIDs"];
+                cachedItem.SupersededUpdateIDs = (List<string>)metadataRow.Fields[MetadataRowFieldName.SupersededUpdateIDs];
             }
 
-            if (metadataRow.Fields.ContainsKey("IsSuperseded"))
+            if (metadataRow.Fields.ContainsKey(MetadataRowFieldName.IsSuperseded))
             {
-                cachedItem.IsSuperseded = (bool)metadataRow.Fields["IsSuperseded"];
+                cachedItem.IsSuperseded = (bool)metadataRow.Fields[MetadataRowFieldName.IsSuperseded];
             }
 
-            if (metadataRow.Fields.ContainsKey("ReleaseDate"))
+            if (metadataRow.Fields.ContainsKey(MetadataRowFieldName.ReleaseDate))
             {
-                cachedItem.ReleaseDate = (DateTime)metadataRow.Fields["ReleaseDate"];
+                cachedItem.ReleaseDate = (DateTime)metadataRow.Fields[MetadataRowFieldName.ReleaseDate];
             }
 
             // Only a boxed Guid is taken; a category held as a string or any other type is left

@@ -61,11 +61,11 @@ namespace PME.QueryManager.Aggregators
 
 		protected virtual bool IsSelectedCategory(MetadataRow metadataRow)
 		{
-			if (metadataRow.Fields.ContainsKey("Categories"))
+			if (metadataRow.Fields.ContainsKey(MetadataRowFieldName.Categories))
 			{
 				// Only an IList of WuaMetadataRowCategory counts; any other value is logged and
 				// treated as not selected.
-				if (metadataRow.Fields["Categories"] is IList<WuaMetadataRowCategory> categories)
+				if (metadataRow.Fields[MetadataRowFieldName.Categories] is IList<WuaMetadataRowCategory> categories)
 				{
 					// Category ids compare case-insensitively.
 					return categories.Any(cat => cat.CategoryId.Equals(CategoryId, StringComparison.OrdinalIgnoreCase));

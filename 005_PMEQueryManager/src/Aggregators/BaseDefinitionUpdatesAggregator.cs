@@ -89,14 +89,14 @@ namespace PME.QueryManager.Aggregators
 
 		private bool IsExpectedProduct(MetadataRow patch)
 		{
-			if (!patch.Fields.ContainsKey("Products"))
+			if (!patch.Fields.ContainsKey(MetadataRowFieldName.Products))
 			{
 				return false;
 			}
 
 			// Only a List of ProductMetadata is recognised; any other type yields null and the row
 			// is skipped.
-			var patchProducts = patch.Fields["Products"] as List<ProductMetadata>;
+			var patchProducts = patch.Fields[MetadataRowFieldName.Products] as List<ProductMetadata>;
 			var defenderProduct = patchProducts?.FirstOrDefault(p => p.Id == ProductId);
 
 			return defenderProduct != null;

@@ -89,7 +89,7 @@ namespace PME.QueryManager.Aggregators.CumulativeUpdatesAggregator
             }
 
             // Stored as the string "true", not a boolean.
-            primaryRow.Fields["FoundByWua"] = "true";
+            primaryRow.Fields[ContractMetadataRowFieldName.FoundByWua] = "true";
 
             primaryRow.Fields[ContractMetadataRowFieldName.Guid] = secondaryRow.Fields[ContractMetadataRowFieldName.Guid];
 

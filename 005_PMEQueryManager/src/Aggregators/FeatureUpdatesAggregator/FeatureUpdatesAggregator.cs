@@ -98,9 +98,9 @@ namespace PME.QueryManager.Aggregators.FeatureUpdatesAggregator
                                             .Select(x => x.Value)
                                             .FirstOrDefault();
 
-            if (wuaFeatureUpdateSis != null && wuaFeatureUpdate.Fields.ContainsKey("FoundByWua"))
+            if (wuaFeatureUpdateSis != null && wuaFeatureUpdate.Fields.ContainsKey(PME.Contracts.QueryManager.MetadataRowFieldName.FoundByWua))
             {
-               wuaFeatureUpdateSis.Fields["FoundByWua"] = wuaFeatureUpdate.Fields["FoundByWua"];
+               wuaFeatureUpdateSis.Fields[PME.Contracts.QueryManager.MetadataRowFieldName.FoundByWua] = wuaFeatureUpdate.Fields[PME.Contracts.QueryManager.MetadataRowFieldName.FoundByWua];
             }
          }
 

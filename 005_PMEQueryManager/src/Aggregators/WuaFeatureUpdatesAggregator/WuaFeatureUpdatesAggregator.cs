@@ -120,12 +120,12 @@ namespace PME.QueryManager.Aggregators.WuaFeatureUpdatesAggregator
             {
                 // All file URLs of the chosen media are joined into one comma-separated value.
                 patch.Fields[MetadataRowFieldName.FileUrl] = string.Join(",", metadata.IndexedFileInfo.Select(x => x.DownloadUrl));
-                patch.Fields["Eula"] = metadata.EulaText;
+                patch.Fields[MetadataRowFieldName.Eula] = metadata.EulaText;
                 // Only set once metadata is found; rows without matching media keep their previous
                 // fields.
                 patch.Fields[MetadataRowFieldName.IsDeployable] = true;
                 patch.Fields[MetadataRowFieldName.DataProviderType] = OutputDataProviderType;
-                patch.Fields["RequiresManualApproval"] = metadata.RequiresManualApproval;
+                patch.Fields[MetadataRowFieldName.RequiresManualApproval] = metadata.RequiresManualApproval;
                 WriteAudit(patch);
             }
         }

@@ -97,8 +97,8 @@ namespace PME.QueryManager.Filters.EsuFilter
                 {
                     // A row without ReleaseDate is kept. A non-DateTime value throws and is
                     // logged, and that row is kept.
-                    if (row.Fields.ContainsKey("ReleaseDate") && row.Fields["ReleaseDate"] != null && 
-                        (DateTime)row.Fields["ReleaseDate"] > minimumReleaseDate)
+                    if (row.Fields.ContainsKey(MetadataRowFieldName.ReleaseDate) && row.Fields[MetadataRowFieldName.ReleaseDate] != null && 
+                        (DateTime)row.Fields[MetadataRowFieldName.ReleaseDate] > minimumReleaseDate)
                     {
                         rowsToRemove.Add(row);
                     }
@@ -129,7 +129,7 @@ namespace PME.QueryManager.Filters.EsuFilter
                 .Where(f => f.Key.Equals(MetadataRowFieldName.Guid) ||
                     f.Key.Equals(MetadataRowFieldName.Title) ||
                     f.Key.Equals(MetadataRowFieldName.Kb) || 
-                    f.Key.Equals("ReleaseDate"))
+                    f.Key.Equals(MetadataRowFieldName.ReleaseDate))
                 .Select(f => $"{f.Key}: {f.Value}")
                 .Aggregate((a, b) => a + ", " + b);
         }

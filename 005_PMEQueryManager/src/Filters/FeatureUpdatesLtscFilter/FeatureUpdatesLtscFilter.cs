@@ -58,7 +58,7 @@ namespace PME.QueryManager.Filters.FeatureUpdatesLtscFilter
             foreach (var wuaFeatureUpdate in metadata.Where(m =>
                 m.Fields.ContainsKey(MetadataRowFieldName.DataProviderType) &&
                 FuAggregatorOutputDataProviderType.Equals((string)m.Fields[MetadataRowFieldName.DataProviderType])
-                && (!m.Fields.ContainsKey("FoundByWua") || bool.Parse((string)m.Fields["FoundByWua"]) != true)).ToList())
+                && (!m.Fields.ContainsKey(MetadataRowFieldName.FoundByWua) || bool.Parse((string)m.Fields[MetadataRowFieldName.FoundByWua]) != true)).ToList())
             {
                 string message = $"Removing patch [{MetadataRowUtilities.ResolveMetadataRowIdentifierPreferGuid(wuaFeatureUpdate)}] {MetadataRowUtilities.GetStringFieldValue(wuaFeatureUpdate, MetadataRowFieldName.Title, false)} because it is not expected for LTSC device";
                 _logger.Debug($"{_className}.FilterMetadata() => {message}");

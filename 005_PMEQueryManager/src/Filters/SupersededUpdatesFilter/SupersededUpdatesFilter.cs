@@ -96,11 +96,11 @@ namespace PME.QueryManager.Filters.SupersededUpdatesFilter
 
             foreach (MetadataRow row in metadata)
             {
-                if (row.Fields.ContainsKey("SupersededUpdateIDs"))
+                if (row.Fields.ContainsKey(MetadataRowFieldName.SupersededUpdateIDs))
                 {
                     // A value that is not an IList<string> is ignored silently rather than
                     // converted.
-                    IList<string> supersededUpdateGuids = row.Fields["SupersededUpdateIDs"] as IList<string>;
+                    IList<string> supersededUpdateGuids = row.Fields[MetadataRowFieldName.SupersededUpdateIDs] as IList<string>;
                     if (supersededUpdateGuids != null)
                     {
                         foreach (string supersededUpdateGuid in supersededUpdateGuids)

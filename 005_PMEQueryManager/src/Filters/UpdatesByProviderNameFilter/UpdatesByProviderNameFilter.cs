@@ -62,7 +62,7 @@ namespace PME.QueryManager.Filters.UpdatesByProviderNameFilter
         private static string GetRowFields(MetadataRow row)
         {
             return row.Fields
-                .Where(f => !f.Key.Equals("Description"))
+                .Where(f => !f.Key.Equals(MetadataRowFieldName.Description))
                 .Select(f => $"{f.Key}: {f.Value}")
                 .Aggregate((a, b) => a + ", " + b);
         }
