@@ -97,9 +97,9 @@ namespace PME.QueryManager.Aggregators
 			// Only a List of ProductMetadata is recognised; any other type yields null and the row
 			// is skipped.
 			var patchProducts = patch.Fields[MetadataRowFieldName.Products] as List<ProductMetadata>;
-			var defenderProduct = patchProducts?.FirstOrDefault(p => p.Id == ProductId);
+			var expectedProduct = patchProducts?.FirstOrDefault(p => p.Id == ProductId);
 
-			return defenderProduct != null;
+			return expectedProduct != null;
 
 		}
 

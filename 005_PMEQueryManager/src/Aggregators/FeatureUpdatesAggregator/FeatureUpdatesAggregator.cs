@@ -55,7 +55,7 @@ namespace PME.QueryManager.Aggregators.FeatureUpdatesAggregator
 
       public void Aggregate(CancellationToken cancellationToken, IList<MetadataRow> metadata)
       {
-         const int MinFuToKeep = 3;
+         const int MaxFuToKeep = 3;
 
          if (cancellationToken.IsCancellationRequested)
          {
@@ -128,7 +128,7 @@ namespace PME.QueryManager.Aggregators.FeatureUpdatesAggregator
          // stay, and the other two are removed as duplicates.
          var keep = toKeep
                            .OrderByDescending(k => k.Key)
-                           .Take(MinFuToKeep)
+                           .Take(MaxFuToKeep)
                            .Select(x => x.Value)
                            .ToList();
 
