@@ -256,8 +256,7 @@ namespace PME.QueryManager.Aggregators.WuaFeatureUpdatesAggregator
         private string ResolveReleaseId(MetadataRow patch)
         {
             string title = (string)patch.Fields[MetadataRowFieldName.Title];
-            Match match = Regex.Match(title ?? string.Empty, WindowsReleaseId.BuildRegexPattern(@"(?<=version )RELEASE_ID_PATTERN", "RELEASE_ID_PATTERN"));
-            return match.Value;
+            return Regex.Match(title ?? string.Empty, WindowsReleaseId.BuildRegexPattern(@"(?<=version )RELEASE_ID_PATTERN", "RELEASE_ID_PATTERN")).Value;
         }
 
         private void FillEula(FeatureUpdatesMetadata metadata)
