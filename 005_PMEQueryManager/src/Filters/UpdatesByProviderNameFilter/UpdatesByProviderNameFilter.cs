@@ -30,7 +30,7 @@ namespace PME.QueryManager.Filters.UpdatesByProviderNameFilter
         public UpdatesByProviderNameFilter(IWindsorContainer container)
         {
             // Resolve/Inject all dependencies 
-            _logger = (IMspLogT<MspLogTypePmeQueryManager>)container.Resolve<IMspLogT<MspLogTypePmeQueryManager>>();
+            _logger = container.Resolve<IMspLogT<MspLogTypePmeQueryManager>>();
 
             _className = this.GetType().Name;
         }
@@ -62,7 +62,7 @@ namespace PME.QueryManager.Filters.UpdatesByProviderNameFilter
         private static string GetRowFields(MetadataRow row)
         {
             return row.Fields
-                .Where(f => !f.Key.Equals("Description"))
+                .Where(f => !f.Key.Equals(MetadataRowFieldName.Description))
                 .Select(f => $"{f.Key}: {f.Value}")
                 .Aggregate((a, b) => a + ", " + b);
         }
