@@ -365,11 +365,9 @@ namespace PME.ActionManager.ActionDelegator
         /// </summary>
         private bool PatchIsAlreadyInDesiredState(ActionWithMetadata actionWithMetadata)
         {
-            bool result = 
+            return
                 ((actionWithMetadata.Action.ActionType == ActionType.Installation || actionWithMetadata.Action.ActionType == ActionType.InstallAndUninstall) && actionWithMetadata.CachedMetadata.IsInstalled)
                 || ((actionWithMetadata.Action.ActionType == ActionType.Uninstallation) && !actionWithMetadata.CachedMetadata.IsInstalled);
-
-            return result;
         }
 
         /// <summary>

@@ -87,13 +87,11 @@ namespace PME.ActionManager.ActionHandlers.UninstallHandler
                 throw new NotSupportedException($"Package for {_metadata.Kb} wasn't found inside installed DISM package list.");
             }
 
-            var startInfo = new ProcessStartInfo
+            return new ProcessStartInfo
             {
                 Arguments = "/Online /Remove-Package /PackageName:\"" + packageName.Replace("\"", string.Empty) + "\" /quiet /norestart",
                 FileName = Path.Combine(_osUtility.GetSystemToolsDirectory(), _dismBinary)
             };
-
-            return startInfo;
         }
 
         /// <summary>

@@ -36,14 +36,12 @@ namespace PME.ActionManager.ActionHandlers.UninstallHandler
             // Only letters and digits are kept, so stray characters cannot add arguments. A null
             // KB gives an empty /kb: value.
             string kb = new string((_metadata.Kb ?? string.Empty).Where(char.IsLetterOrDigit).ToArray());
-            var startInfo = new ProcessStartInfo
+            return new ProcessStartInfo
             {
                 FileName = Path.Combine(_osUtility.GetSystemToolsDirectory(), _wusaBinary),
                 Arguments = "/uninstall /kb:" + kb + " /quiet" + " /norestart",
                 WorkingDirectory = _osUtility.GetSystemToolsDirectory()
             };
-
-            return startInfo;
         }
     }
 }
