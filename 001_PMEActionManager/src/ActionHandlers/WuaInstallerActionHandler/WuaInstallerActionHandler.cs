@@ -489,11 +489,11 @@ namespace PME.ActionManager.ActionHandlers.WuaInstallerActionHandler
             var inputParams = new Dictionary<string, object>
             {
                 { "ActionsWithMetadata", patchesToInstall},
-                { $"{nameof(IncludePotentiallySupersededUpdates)}", IncludePotentiallySupersededUpdates },
-                { $"{nameof(PreferredUpdateServices)}", PreferredUpdateServices },
-                { $"{nameof(SearchForUpdatesOnline)}", SearchForUpdatesOnline },
-                { $"{nameof(UserLocale)}", UserLocale },
-                { $"{nameof(OnlyUseWsus)}", OnlyUseWsus },
+                { nameof(IncludePotentiallySupersededUpdates), IncludePotentiallySupersededUpdates },
+                { nameof(PreferredUpdateServices), PreferredUpdateServices },
+                { nameof(SearchForUpdatesOnline), SearchForUpdatesOnline },
+                { nameof(UserLocale), UserLocale },
+                { nameof(OnlyUseWsus), OnlyUseWsus },
                 { nameof(CanBypassProxyCache), CanBypassProxyCache },
             };
             // TimeSpan and DateTime are passed as ticks and as a file time because the parameters
