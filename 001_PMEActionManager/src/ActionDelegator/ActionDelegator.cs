@@ -430,12 +430,12 @@ namespace PME.ActionManager.ActionDelegator
 
                     try
                     {
-                        List<ActionWithMetadata> actionWithMetadata = new List<ActionWithMetadata>
+                        List<ActionWithMetadata> actionsWithMetadata = new List<ActionWithMetadata>
                         {
                             new ActionWithMetadata { Action = ppAction, CachedMetadata = ppMetadata }
                         };
                         
-                        actionHandler.Execute(token, ppKillTime, actionWithMetadata);
+                        actionHandler.Execute(token, ppKillTime, actionsWithMetadata);
                         // The reboot flag is taken from the prerequisite action after its handler
                         // runs. If the handler throws, the flag stays false.
                         rebootRequired = ppAction.RebootRequired;
@@ -470,9 +470,9 @@ namespace PME.ActionManager.ActionDelegator
 
             //lookup the actionhandler's type, through reflection, to detec the properties that it has. 
             Type actionHandlerType = actionHandler.GetType();
-            BindingFlags props = BindingFlags.Public | BindingFlags.Instance;
+            BindingFlags bindingFlags = BindingFlags.Public | BindingFlags.Instance;
             // A property named Mock is never bound.
-            Dictionary<string, PropertyInfo> handlerProperties = actionHandlerType.GetProperties(props).Where(p => p.Name != "Mock").ToDictionary(x => x.Name);
+            Dictionary<string, PropertyInfo> handlerProperties = actionHandlerType.GetProperties(bindingFlags).Where(p => p.Name != "Mock").ToDictionary(x => x.Name);
 
             //iterate through all the parameters and
             foreach (KeyValuePair<string, object> actionParameter in parametersDictionary)

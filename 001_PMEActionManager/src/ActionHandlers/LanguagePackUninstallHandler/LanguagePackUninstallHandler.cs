@@ -52,10 +52,10 @@ namespace PME.ActionManager.ActionHandlers.LanguagePackUninstallHandler
             // Captures the first two-letter-dash-two-letter code followed by an underscore after a
             // dash, e.g. "...-de-de_..." yields "de-de".
             Regex regex = new Regex(@".*-(?<culture>\w{2}-\w{2})_.*");
-            Match m = regex.Match(_metadata.InstallerFileNameList);
+            Match match = regex.Match(_metadata.InstallerFileNameList);
             // With no culture code lpksetup cannot be told what to remove, so the action fails
             // instead of running a blank uninstall.
-            if (!m.Success)
+            if (!match.Success)
             {
                 Logger.Error(ClassName + ".GetProcessStartInfo() => Unable to get correct arguments for uninstall process, language code not found in filename");
                 throw new InvalidOperationException("Unable to uninstall language pack, filename doesn't contain language code.");
@@ -64,7 +64,7 @@ namespace PME.ActionManager.ActionHandlers.LanguagePackUninstallHandler
             return new ProcessStartInfo
             {
                 FileName = _fileSystem.Path.Combine(_osUtility.GetSystemToolsDirectory(), "lpksetup.exe"),
-                Arguments = "/s /r /u " + m.Groups["culture"]
+                Arguments = "/s /r /u " + match.Groups["culture"]
             };
         }
     }

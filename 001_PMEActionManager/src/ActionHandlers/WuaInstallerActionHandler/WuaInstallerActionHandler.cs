@@ -873,20 +873,20 @@ namespace PME.ActionManager.ActionHandlers.WuaInstallerActionHandler
             }
 
             _logger.Trace($"{ClassName}.RunOomFailSafe => Installation, fail-safe: =====>>> Running Step 3 <<<=====");
-            var exceptionAction = RunInstallationInExtProcess(
+            var troublemakerResult = RunInstallationInExtProcess(
                 cancellationToken,
                 ActionsWithMetadata.Where(a => a.Action.Guid.Equals(troublemakerId)));
-            _logger.Debug($"{ClassName}.RunOomFailSafe => Step 3 result: {exceptionAction.OomExceptionOccured}, " +
-                $"{exceptionAction.ActionsWithMetadata?.Count}");
-            if (exceptionAction.ActionsWithMetadata != null)
+            _logger.Debug($"{ClassName}.RunOomFailSafe => Step 3 result: {troublemakerResult.OomExceptionOccured}, " +
+                $"{troublemakerResult.ActionsWithMetadata?.Count}");
+            if (troublemakerResult.ActionsWithMetadata != null)
             {
-                actionsWithMetadata.AddRange(exceptionAction.ActionsWithMetadata);
+                actionsWithMetadata.AddRange(troublemakerResult.ActionsWithMetadata);
             }
 
             return new WuaInstallResult
             {
                 ActionsWithMetadata = actionsWithMetadata,
-                OomExceptionOccured = result.OomExceptionOccured || exceptionAction.OomExceptionOccured,
+                OomExceptionOccured = result.OomExceptionOccured || troublemakerResult.OomExceptionOccured,
             };
         }
 
@@ -1088,12 +1088,12 @@ namespace PME.ActionManager.ActionHandlers.WuaInstallerActionHandler
                 var pattern = WindowsReleaseId.BuildRegexPattern(
                     @"(?<=Feature update to Windows 10.+ version )RELEASE_ID_PATTERN", //pattern
                     "RELEASE_ID_PATTERN"); //replacementTag
-                var re = new Regex(pattern);
+                var regex = new Regex(pattern);
                 var sourceText = actionWithMetadata.CachedMetadata.Title;
-                var matches = re.Match(sourceText);
-                if (matches.Success)
+                var match = regex.Match(sourceText);
+                if (match.Success)
                 {
-                    return matches.Value;
+                    return match.Value;
                 }
             }
             catch (Exception ex)

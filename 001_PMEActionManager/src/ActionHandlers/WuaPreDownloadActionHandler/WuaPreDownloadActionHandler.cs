@@ -157,9 +157,9 @@ namespace PME.ActionManager.ActionHandlers.WuaPreDownloadActionHandler
                     {
                         // Results are read by index, so this relies on the downloader reporting
                         // them in the same order as the collection passed in.
-                        IUpdateDownloadResult tempUpdateDownloadResult = updateResult.GetUpdateResult(i);
+                        IUpdateDownloadResult updateDownloadResult = updateResult.GetUpdateResult(i);
 
-                        sb.Append($"{updates[i].Identity?.UpdateID}:{tempUpdateDownloadResult.HResult}/{tempUpdateDownloadResult.ResultCode}, ");
+                        sb.Append($"{updates[i].Identity?.UpdateID}:{updateDownloadResult.HResult}/{updateDownloadResult.ResultCode}, ");
                     }
 
                     _logger.Debug(ClassName + ".DownloadByWua => detailed result: " + sb.ToString());
