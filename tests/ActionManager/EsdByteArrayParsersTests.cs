@@ -56,7 +56,7 @@ namespace PME.Tests.ActionManager
             Assert.Equal(Magic, header.MagicNumber);
             Assert.Equal(208u, header.EsdHeaderLength);
             Assert.Equal(0x10d00u, header.EsdVersion);
-            Assert.Equal(EsdHeaderOpts.EsdResourcesOnly | EsdHeaderOpts.EsdCompressLzms, header.EsgOpts);
+            Assert.Equal(EsdHeaderOpts.EsdResourcesOnly | EsdHeaderOpts.EsdCompressLzms, header.EsdOpts);
             Assert.Equal(0x8000u, header.PartLength);
             Assert.Equal(esdGuid, header.EsdGuid);
             Assert.Equal(1, header.PartNumber);

@@ -40,7 +40,7 @@ namespace PME.ActionManager.Utils
             public uint EsdVersion { get; set; } // ESD version
 
             [EsdByteArrayParsers.ProperyOrder(3)]
-            public EsdHeaderOpts EsgOpts { get; set; } // ESD flags
+            public EsdHeaderOpts EsdOpts { get; set; } // ESD flags
 
             [EsdByteArrayParsers.ProperyOrder(4)]
             public uint PartLength { get; set; } // The size of a part (big enough to hold an entire Install.esd bundle).
@@ -173,7 +173,7 @@ namespace PME.ActionManager.Utils
         #region Flags
 
         /// <summary>
-        /// Flags to be used in EsdFileStructures.EsdHeader.EsgOpts.
+        /// Flags to be used in EsdFileStructures.EsdHeader.EsdOpts.
         /// </summary>
         [Flags]
         public enum EsdHeaderOpts : uint
