@@ -229,26 +229,26 @@ namespace PME.ActionManager.ActionHandlers.FeatureUpdateActionHandler
 
             try
             {
-                var calculatedChecksum = GetSha1FromEsdUrl(esdUrl);
-                _logger.Debug($"{ClassName}.{nameof(CheckInstallerFileChecksum)} => url={esdUrl}, checksum={calculatedChecksum}");
+                var expectedChecksum = GetSha1FromEsdUrl(esdUrl);
+                _logger.Debug($"{ClassName}.{nameof(CheckInstallerFileChecksum)} => url={esdUrl}, checksum={expectedChecksum}");
 
                 var esdChecksum = _fileIoUtility.ComputeFileHashSha1(localEsdFile);
                 _logger.Debug($"{ClassName}.{nameof(CheckInstallerFileChecksum)} => file={localEsdFile}, checksum={esdChecksum}");
 
                 // A missing expected checksum or a failed hash is treated as a mismatch, not a
                 // pass.
-                if (string.IsNullOrEmpty(calculatedChecksum) || string.IsNullOrEmpty(esdChecksum))
+                if (string.IsNullOrEmpty(expectedChecksum) || string.IsNullOrEmpty(esdChecksum))
                 {
-                    _logger.Error($"{ClassName}.{nameof(CheckInstallerFileChecksum)} => unexpected null checksum ({calculatedChecksum}/{esdChecksum})");
+                    _logger.Error($"{ClassName}.{nameof(CheckInstallerFileChecksum)} => unexpected null checksum ({expectedChecksum}/{esdChecksum})");
                     return false;
                 }
 
                 // Ordinal comparison, so both sides must use the same hex letter case.
-                var result = calculatedChecksum == esdChecksum;
+                var result = expectedChecksum == esdChecksum;
 
                 if (!result)
                 {
-                    _logger.Error($"{ClassName}.{nameof(CheckInstallerFileChecksum)} => checksum of installer file doesn't match. Expected: {calculatedChecksum}, actual: {esdChecksum}");
+                    _logger.Error($"{ClassName}.{nameof(CheckInstallerFileChecksum)} => checksum of installer file doesn't match. Expected: {expectedChecksum}, actual: {esdChecksum}");
                 }
 
                 return result;

@@ -437,16 +437,16 @@ namespace PME.ActionManager.ActionHandlers.WuaInstallerActionHandler
 
         private void PreInstallDownload(IEnumerable<ActionWithMetadata> filteredActions)
         {
-            var timeout = DateTime.Now.Add(DownloadTimeout);
+            var downloadLimit = DateTime.Now.Add(DownloadTimeout);
 
             // Downloads are submitted with a token that can never be cancelled, so the only limit
             // on this wait is the DownloadTimeout deadline.
             var remaining = SubmitFilesForDownload(new CancellationToken(), filteredActions);
-            _logger.Debug($"{ClassName}.PreInstallDownload => Waiting for finishing patch installers download (time limit: {timeout:yyyy-MM-dd HH:mm})");
+            _logger.Debug($"{ClassName}.PreInstallDownload => Waiting for finishing patch installers download (time limit: {downloadLimit:yyyy-MM-dd HH:mm})");
 
             while (remaining.Count > 0)
             {
-                if (DateTime.Now > timeout)
+                if (DateTime.Now > downloadLimit)
                 {
                     // Timeout, set error on all remaining patches
                     foreach (var remainingAction in remaining)
